@@ -1,0 +1,16 @@
+namespace MAUI.Blazor.Constants
+{
+    /// <summary>
+    /// Keys name entries in SecureStorage; renaming one makes values stored under the old name
+    /// unreachable.
+    /// </summary>
+    public static class GlobalConstants
+    {
+        public static string JWT_KEY = "JWT";
+        public static string JWT_EXPIRATION_KEY = "JWT_EXPIRATION";
+        public static string REFRESH_ENDPOINT = "https://backend.example/umbraco/api/User/RefreshToken";
+        public static string REFRESH_TOKEN_KEY = "REFRESH_TOKEN";
+        public static string CREDITS_KEY = "CREDITS";
+        public static string DEFAULT_DIRECTORY = "DEFAULT_DIRECTORY";
+    }
+}

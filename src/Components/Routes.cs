@@ -2,7 +2,6 @@ using MAUI.Blazor.Components.Layout;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
-using MAUI.Blazor.Utils;
 using Microsoft.AspNetCore.Components;
 using System.Reflection;
 

@@ -8,7 +8,9 @@ namespace MAUI.Blazor.Constants
     {
         public static string JWT_KEY = "JWT";
         public static string JWT_EXPIRATION_KEY = "JWT_EXPIRATION";
-        public static string REFRESH_ENDPOINT = "https://backend.example/umbraco/api/User/RefreshToken";
+        // Set at start from the settings ApiBaseUrl and HubUrl.
+        public static string REFRESH_ENDPOINT = "";
+        public static string HUB_URL = "";
         public static string REFRESH_TOKEN_KEY = "REFRESH_TOKEN";
         public static string CREDITS_KEY = "CREDITS";
         public static string DEFAULT_DIRECTORY = "DEFAULT_DIRECTORY";

@@ -1,7 +1,5 @@
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Entities;
-using MAUI.Blazor.Handlers;
-using MAUI.Blazor.Platforms.Windows.Helpers;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
 using MAUI.Blazor.Services.SignalR;
@@ -421,7 +419,7 @@ public class MainLayout : LayoutComponentBase
         try
         {
             _hubConnection = new HubConnectionBuilder()
-                .WithUrl("https://api.lorralia.example/ocrhub", options =>
+                .WithUrl(GlobalConstants.HUB_URL, options =>
                 {
                     // The token is read once here, so reconnects keep sending that same value even
                     // after a session refresh.

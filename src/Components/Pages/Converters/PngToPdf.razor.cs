@@ -1,4 +1,3 @@
-using MAUI.Blazor.Components.Pages.ConversionDetail;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Data;
 using MAUI.Blazor.Models;

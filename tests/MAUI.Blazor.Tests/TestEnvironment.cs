@@ -1,0 +1,20 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MAUI.Blazor.Tests;
+
+/// <summary>
+/// Points the MAUI stand-in's data folder at a fresh temporary folder before any test runs.
+/// </summary>
+public static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "maui-blazor-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Environment.SetEnvironmentVariable("MAUI_DATA_DIRECTORY", Root);
+    }
+}

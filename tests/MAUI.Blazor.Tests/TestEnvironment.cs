@@ -16,5 +16,7 @@ public static class TestEnvironment
     internal static void Initialize()
     {
         Environment.SetEnvironmentVariable("MAUI_DATA_DIRECTORY", Root);
+        // Every test builds the app anew; file watchers for its settings are not needed.
+        Environment.SetEnvironmentVariable("DOTNET_hostBuilder__reloadConfigOnChange", "false");
     }
 }

@@ -1,0 +1,88 @@
+using System.Diagnostics;
+using MAUI.Blazor.Constants;
+using MAUI.Blazor.Contexts;
+using MAUI.Blazor.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MAUI.Blazor.Tests;
+
+/// <summary>
+/// Shared setup: the web API stand-in on the port that src/appsettings.json names, the app's
+/// container as MauiProgram joins it, and a signed-in session like the Login page makes.
+/// </summary>
+public static class TestApp
+{
+    public const string Email = "demo@example.com";
+    public const string Password = "Demo123!";
+    public static readonly string DataFolder = Path.Combine(AppContext.BaseDirectory, "Data");
+
+    static Process backend;
+    static string backendVersion;
+
+    /// <summary>Starts the stand-in (again, when another latest version is asked for).</summary>
+    public static void StartBackend(string latestVersion = "1.0.0")
+    {
+        if (backend is { HasExited: false } && backendVersion == latestVersion) return;
+        StopBackend();
+        var binFolder = new DirectoryInfo(AppContext.BaseDirectory);
+        var root = binFolder;
+        while (!File.Exists(Path.Combine(root.FullName, "MAUI.Blazor.slnx"))) root = root.Parent;
+        var dll = Path.Combine(root.FullName, "stubs", "Backend", "bin", binFolder.Parent.Name, binFolder.Name, "Backend.dll");
+        var start = new ProcessStartInfo("dotnet", [dll, "--urls", "http://127.0.0.1:5080"]) { RedirectStandardOutput = true };
+        start.Environment["Update__LatestVersion"] = latestVersion;
+        backend = Process.Start(start);
+        backendVersion = latestVersion;
+        backend.OutputDataReceived += (_, _) => { };
+        backend.BeginOutputReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => StopBackend();
+        using var client = new HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try
+            {
+                if (client.GetAsync("http://127.0.0.1:5080/umbraco/api/").Result.IsSuccessStatusCode) return;
+            }
+            catch (Exception) { Thread.Sleep(200); }
+        }
+        throw new InvalidOperationException("The web API stand-in did not start.");
+    }
+
+    public static void StopBackend()
+    {
+        if (backend is { HasExited: false }) { backend.Kill(); backend.WaitForExit(); }
+        backend = null;
+    }
+
+    /// <summary>Forgets the stored session and points the default directory at a new folder.</summary>
+    public static string ResetStorage()
+    {
+        File.Delete(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "securestorage.json"));
+        var directory = Path.Combine(TestEnvironment.Root, "Documents-" + Guid.NewGuid().ToString("N")[..8]);
+        Microsoft.Maui.Storage.SecureStorage.SetAsync(GlobalConstants.DEFAULT_DIRECTORY, directory).Wait();
+        return directory;
+    }
+
+    /// <summary>A window's scope of the app's container, with the stand-in running and fresh storage.</summary>
+    public static IServiceProvider Services(string latestVersion = "1.0.0")
+    {
+        StartBackend(latestVersion);
+        ResetStorage();
+        return MauiProgram.CreateMauiApp().Services.CreateScope().ServiceProvider;
+    }
+
+    /// <summary>Signs in as the Login page does: UserService.Login, then AuthenticationState.LogInAsync.</summary>
+    public static async Task SignIn(IServiceProvider services, string email = Email, string password = Password)
+    {
+        var result = await services.GetRequiredService<UserService>().Login(email, password);
+        await services.GetRequiredService<AuthenticationState>().LogInAsync(result.Data.Token, email, result.Data.Credits, result.Data.RefreshToken, result.Data.Expiration);
+    }
+
+    public static MultipartFormDataContent Upload(string fileName, string language = "tur+eng+enm")
+    {
+        var content = new MultipartFormDataContent();
+        content.Add(new ByteArrayContent(File.ReadAllBytes(Path.Combine(DataFolder, fileName))), "File", fileName);
+        content.Add(new StringContent("Documents"), "OutputFileName");
+        content.Add(new StringContent(language), "Language");
+        return content;
+    }
+}

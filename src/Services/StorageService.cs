@@ -16,7 +16,7 @@ public class StorageService
         var directory = await SecureStorage.GetAsync(GlobalConstants.DEFAULT_DIRECTORY);
         if (string.IsNullOrEmpty(directory))
         {
-            directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OCR Documents");
+            directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents", "OCR Documents");
             await SecureStorage.SetAsync(GlobalConstants.DEFAULT_DIRECTORY, directory);
         }
 

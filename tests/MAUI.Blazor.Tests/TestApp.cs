@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Bunit;
 using MAUI.Blazor.Constants;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Services;
@@ -84,5 +85,22 @@ public static class TestApp
         content.Add(new StringContent("Documents"), "OutputFileName");
         content.Add(new StringContent(language), "Language");
         return content;
+    }
+
+    /// <summary>A bunit context whose components get the app's services; JS interop is answered by bunit.</summary>
+    public static BunitContext Components(IServiceProvider services)
+    {
+        var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        context.Services.AddFallbackServiceProvider(services);
+        return context;
+    }
+
+    /// <summary>Points the stand-in file picker at a new folder holding these test inputs.</summary>
+    public static void PickerHolds(params string[] fileNames)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.Root, "Picks-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        foreach (var fileName in fileNames) File.Copy(Path.Combine(DataFolder, fileName), Path.Combine(folder, fileName));
+        Environment.SetEnvironmentVariable("FILEPICKER_FOLDER", folder);
     }
 }

@@ -111,7 +111,7 @@ public class OcrList : ComponentBase
     /// Only Windows and Mac platforms open a window; Windows selects the file in Explorer, Mac
     /// opens its folder. Other platforms and missing files are only logged to the console.
     /// </summary>
-    private async Task OpenFileLocation( string filePath )
+    internal static async Task OpenFileLocation( string filePath )
     {
         try
         {

@@ -11,7 +11,7 @@ namespace MAUI.Blazor.Components.Layout
     /// only to signed-in users, and a preferences link. Labels pass through Translate, so they
     /// follow the chosen language.
     /// </summary>
-    public class NavMenu : ComponentBase
+    public class NavMenu : ComponentBase, IDisposable
     {
         [Inject] private LocalizationService localizationService { get; set; }
 
@@ -49,12 +49,13 @@ namespace MAUI.Blazor.Components.Layout
         }
 
         /// <summary>
-        /// Detaches the menu from the authentication state so a discarded menu is no longer
-        /// re-rendered when sign-in changes.
+        /// Detaches the menu from the authentication state and the shared localization service, so
+        /// a discarded menu is no longer re-rendered when sign-in or the language changes.
         /// </summary>
         public void Dispose()
         {
             AuthState.StateChanged -= StateHasChanged;
+            localizationService.OnLangChanged -= StateHasChanged;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ public class PageTests
     static readonly TimeSpan Slow = TimeSpan.FromSeconds(60);
 
     [Fact]
-    public async Task SearchFindsStoredSnippetsByEitherTerm()
+    public void SearchFindsStoredSnippetsByEitherTerm()
     {
         var services = TestApp.Services();
         var sqlite = services.GetRequiredService<SqliteHelper>();
@@ -41,7 +41,6 @@ public class PageTests
     public async Task ChoosingEnglishRendersTheMenuInEnglishAndKeepsIt()
     {
         var services = TestApp.Services();
-        await services.GetRequiredService<LocalizationService>().LoadTranslationsAsync();
         using var context = TestApp.Components(services);
         var menu = context.Render<NavMenu>();
         Assert.Contains("Ana Sayfa", menu.Markup);
@@ -61,10 +60,184 @@ public class PageTests
 
         var cut = context.Render<Preferences>();
         cut.Find("#newDirectory").Change(folder);
-        cut.FindAll("button").Single(b => b.TextContent == "[Save]").Click();
+        cut.FindAll("button").Single(b => b.TextContent == "Kaydet").Click();
 
         Assert.True(Directory.Exists(folder));
         Assert.Equal(folder, await services.GetRequiredService<StorageService>().GetOrSetDefaulDirectory());
         cut.WaitForAssertion(() => Assert.Equal(folder, cut.Find("#defaultDirectory").TextContent));
+    }
+
+    [Fact]
+    public void HomeSignedOutOffersLoginAndRegisterAndRegisterOpensTheBrowser()
+    {
+        var services = TestApp.Services();
+        using var context = TestApp.Components(services);
+        var toasts = Toasts(services);
+        var console = new StringWriter();
+        var standardOutput = Console.Out;
+        Console.SetOut(console);
+        try
+        {
+            var cut = context.Render<Home>(p => p.AddCascadingValue(services.GetRequiredService<AuthenticationState>()));
+            Assert.Equal(new[] { "Giriş Yap", "Kayıt Ol" }, cut.FindAll("a").Select(a => a.TextContent));
+            cut.Find("a.cursor-pointer").Click();
+
+            Assert.Equal("Yönlendiriliyorsunuz..", Assert.Single(toasts));
+            Assert.Contains("Launcher: https://portal.example/tr/kayit/", console.ToString());
+        }
+        finally
+        {
+            Console.SetOut(standardOutput);
+        }
+    }
+
+    [Fact]
+    public async Task LoginLandsHomeWithTheCreditsAndAWrongPasswordStaysWithAnError()
+    {
+        var services = TestApp.Services();
+        using var context = TestApp.Components(services);
+        var navigation = context.Services.GetRequiredService<NavigationManager>();
+        navigation.NavigateTo("/login");
+        var cut = context.Render<Routes>();
+
+        await cut.WaitForElement("#email", Slow).ChangeAsync(new ChangeEventArgs { Value = TestApp.Email });
+        await cut.Find("#password").ChangeAsync(new ChangeEventArgs { Value = "wrong" });
+        await cut.Find("form").SubmitAsync();
+        cut.WaitForAssertion(() => Assert.Contains("E-posta veya şifre hatalı.", cut.Markup), Slow);
+        Assert.EndsWith("/login", navigation.Uri);
+
+        await cut.Find("#password").ChangeAsync(new ChangeEventArgs { Value = TestApp.Password });
+        await cut.Find("form").SubmitAsync();
+        cut.WaitForAssertion(() => Assert.EndsWith("/", navigation.Uri), Slow);
+        var credits = services.GetRequiredService<AuthenticationState>().Credits;
+        Assert.True(credits > 0);
+        cut.WaitForAssertion(() => Assert.Equal(credits.ToString(), cut.Find(".top-row b.text-success").TextContent));
+    }
+
+    [Fact]
+    public void ANewerVersionShowsOnlyTheUpdateScreen()
+    {
+        var services = TestApp.Services("9.1.0");
+        using var context = TestApp.Components(services);
+        var cut = context.Render<Routes>();
+
+        cut.WaitForAssertion(() => Assert.Equal(new[] { "1.0.0", "9.1.0" }, cut.FindAll("p b").Select(b => b.TextContent)), Slow);
+        Assert.Equal(2, cut.FindAll("li").Count);
+        Assert.Empty(cut.FindAll(".sidebar"));
+        TestApp.StopBackend();
+    }
+
+    [Fact]
+    public async Task TheProfileModalShowsTheUserRefreshesTheSessionAndSignsOut()
+    {
+        var services = TestApp.Services();
+        await TestApp.SignIn(services);
+        using var context = TestApp.Components(services);
+        var authState = services.GetRequiredService<AuthenticationState>();
+        var cut = context.Render<Routes>();
+
+        cut.WaitForElement(".bi-person-circle", Slow).Click();
+        var profile = cut.WaitForElement(".profile-modal").TextContent;
+        Assert.Contains("Deneme Kullanıcı", profile);
+        Assert.Contains(TestApp.Email, profile);
+        Assert.Contains(authState.Credits.ToString(), profile);
+
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Oturumu Yenile")).Click();
+        cut.WaitForAssertion(() => Assert.Contains("Sistem güncellendi.", cut.Markup), Slow);
+        Assert.True(authState.IsLoggedIn);
+
+        cut.Find(".bi-person-circle").Click();
+        cut.WaitForState(() => cut.FindAll("button").Any(b => b.TextContent.Contains("Çıkış Yap")));
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Çıkış Yap")).Click();
+        cut.WaitForAssertion(() => Assert.EndsWith("/login", context.Services.GetRequiredService<NavigationManager>().Uri));
+        Assert.False(authState.IsLoggedIn);
+    }
+
+    [Fact]
+    public async Task OcrActionsShowOnlyWhenSignedIn()
+    {
+        var services = TestApp.Services();
+        using var context = TestApp.Components(services);
+        var menu = context.Render<NavMenu>();
+        Assert.DoesNotContain("OCR İşlemleri", menu.Markup);
+
+        await menu.InvokeAsync(() => TestApp.SignIn(services));
+        menu.WaitForAssertion(() => Assert.Contains("OCR İşlemleri", menu.Markup));
+    }
+
+    [Theory]
+    [InlineData(typeof(JpgToPdf), "invoice.jpg")]
+    [InlineData(typeof(PngToPdf), "invoice.png")]
+    public async Task AnImagePageSavesItsPdfListsItsWordsAndCharges(Type page, string input)
+    {
+        var services = TestApp.Services();
+        await TestApp.SignIn(services);
+        TestApp.PickerHolds(input, "letter.pdf");
+        var credits = services.GetRequiredService<AuthenticationState>().Credits;
+        using var context = TestApp.Components(services);
+        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+
+        cut.Find("button").Click();
+        cut.Find("#lang_Almanca").Change(true);
+        Assert.Contains("En fazla iki dil seçebilirsiniz.", cut.Markup);
+        cut.FindAll("button").Single(b => b.TextContent == "Dönüştürmeyi Başlat").Click();
+
+        cut.WaitForElement(".bi-check", Slow);
+        var saved = Assert.Single(Directory.GetFiles(await services.GetRequiredService<StorageService>().GetOrSetDefaulDirectory()));
+        Assert.Matches(@"invoice-\d\d\.\d\d\.\d{4}-\d\d\.\d\d\.ocr\.pdf$", saved);
+        var row = (await services.GetRequiredService<SqliteHelper>().GetAllOcrsFromSql()).Single(r => r.FullPath == saved);
+        Assert.Contains("INVOICE ZEBRA", row.Content);
+        Assert.Equal(credits - 1, services.GetRequiredService<AuthenticationState>().Credits);
+    }
+
+    [Theory]
+    [InlineData(typeof(TiffToPdf), "letter.tiff")]
+    [InlineData(typeof(PdfToPdf), "letter.pdf")]
+    [InlineData(typeof(WordToPdf), "letter.docx")]
+    public async Task ALongOperationIsListedThenCompletedAndSaved(Type page, string input)
+    {
+        var services = TestApp.Services();
+        await TestApp.SignIn(services);
+        TestApp.PickerHolds(input);
+        using var context = TestApp.Components(services);
+        context.Services.GetRequiredService<NavigationManager>().NavigateTo(page.GetCustomAttributes(typeof(RouteAttribute), false).Cast<RouteAttribute>().Single().Template);
+        var cut = context.Render<Routes>();
+        var listed = false;
+        cut.OnMarkupUpdated += (_, _) => listed |= cut.Markup.Contains("<td>letter.tiff</td>");
+
+        cut.WaitForElement("button.btn-primary", Slow).Click();
+        cut.WaitForElement("button.btn-success").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("OCR Tamamlandı", cut.Markup), Slow);
+        Assert.True(listed);
+        var saved = Assert.Single(Directory.GetFiles(await services.GetRequiredService<StorageService>().GetOrSetDefaulDirectory()));
+        Assert.Matches(@"letter-[\d.-]+\.ocr\.pdf$", saved);
+    }
+
+    [Fact]
+    public async Task TheDocumentListListsRowsAndRemoveDeletesRowAndFile()
+    {
+        var services = TestApp.Services();
+        var sqlite = services.GetRequiredService<SqliteHelper>();
+        var name = "listed-" + Guid.NewGuid().ToString("N")[..8];
+        var file = Path.Combine(TestEnvironment.Root, name + ".pdf");
+        File.WriteAllText(file, "%PDF-1.4");
+        sqlite.AddOcrToSql(name, file, "listed text");
+        using var context = TestApp.Components(services);
+
+        var cut = context.Render<OcrList>();
+        cut.FindAll("tr").Single(r => r.TextContent.Contains(name)).QuerySelectorAll("button")[1].Click();
+
+        Assert.False(File.Exists(file));
+        Assert.DoesNotContain(await sqlite.GetAllOcrsFromSql(), r => r.FileName == name);
+        cut.WaitForAssertion(() => Assert.DoesNotContain(name, cut.Markup));
+        context.JSInterop.VerifyInvoke("reinitDataTable");
+    }
+
+    static List<string> Toasts(IServiceProvider services)
+    {
+        var toasts = new List<string>();
+        services.GetRequiredService<ToastService>().OnShow += (_, title, _, _) => toasts.Add(title);
+        return toasts;
     }
 }

@@ -3,6 +3,7 @@ using Bunit;
 using MAUI.Blazor.Constants;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Services;
+using MAUI.Blazor.Services.Localization;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MAUI.Blazor.Tests;
@@ -68,7 +69,9 @@ public static class TestApp
     {
         StartBackend(latestVersion);
         ResetStorage();
-        return MauiProgram.CreateMauiApp().Services.CreateScope().ServiceProvider;
+        var services = MauiProgram.CreateMauiApp().Services.CreateScope().ServiceProvider;
+        services.GetRequiredService<LocalizationService>().LoadTranslationsAsync().Wait();
+        return services;
     }
 
     /// <summary>Signs in as the Login page does: UserService.Login, then AuthenticationState.LogInAsync.</summary>

@@ -115,7 +115,7 @@ public class PageTests
     }
 
     [Fact]
-    public void ANewerVersionShowsOnlyTheUpdateScreen()
+    public void ANewerVersionShowsOnlyTheUpdateScreenWhichFetchesThePackage()
     {
         var services = TestApp.Services("9.1.0");
         using var context = TestApp.Components(services);
@@ -124,6 +124,11 @@ public class PageTests
         cut.WaitForAssertion(() => Assert.Equal(new[] { "1.0.0", "9.1.0" }, cut.FindAll("p b").Select(b => b.TextContent)), Slow);
         Assert.Equal(2, cut.FindAll("li").Count);
         Assert.Empty(cut.FindAll(".sidebar"));
+
+        var package = Path.Combine(FileSystem.CacheDirectory, "update.msix");
+        File.Delete(package);
+        cut.Find("button.btn-primary").Click();
+        cut.WaitForAssertion(() => Assert.True(File.Exists(package)), Slow);
         TestApp.StopBackend();
     }
 

@@ -150,8 +150,9 @@ static async Task<(string? Path, byte[] Bytes, string Language)> ReadUpload(Http
     using var memory = new MemoryStream();
     await file.CopyToAsync(memory);
     var path = Path.Combine(Tools.NewWorkDirectory(), Path.GetFileName(file.FileName));
-    await File.WriteAllBytesAsync(path, memory.ToArray());
-    return (path, memory.ToArray(), language);
+    var bytes = memory.ToArray();
+    await File.WriteAllBytesAsync(path, bytes);
+    return (path, bytes, language);
 }
 
 record LoginRequest(string? Email, string? Password);

@@ -23,7 +23,11 @@ public class OcrOperation
     public DateTime? UpdatedAt { get; set; }
     public string? ErrorMessage { get; set; }
     public required string Language { get; init; }
-    internal bool Downloaded { get; set; }
+    int downloaded;
+    internal bool Downloaded => downloaded == 1;
+
+    /// <summary>True for the first caller only, so two racing downloads give the PDF once.</summary>
+    internal bool TakeDownload() => Interlocked.Exchange(ref downloaded, 1) == 0;
 }
 
 public static class Tools

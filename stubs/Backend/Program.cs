@@ -1,4 +1,4 @@
-// Stands in for the app's web API and hub on this machine, as ../shared/backend-api.md lays out.
+// Stands in for the app's web API and hub on this machine (see README).
 // Start: dotnet run --project stubs/Backend --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
 using Backend;
@@ -111,8 +111,7 @@ ocr.MapGet("GetFinishedOperations", (HttpContext context) =>
 ocr.MapGet("DownloadOperation", (Guid id, HttpContext context) =>
 {
     var operation = operations.Find(Caller(context), id);
-    if (operation?.ResultPath == null) return Results.NotFound();
-    operation.Downloaded = true;
+    if (operation?.ResultPath == null || !operation.TakeDownload()) return Results.NotFound();
     return Results.File(operation.ResultPath, "application/pdf", "ocr.pdf");
 });
 

@@ -31,7 +31,7 @@ namespace Microsoft.Maui.Hosting
         public MauiApp Build() => new(web.Build());
     }
 
-    public class MauiApp
+    public class MauiApp : IDisposable
     {
         internal MauiApp(WebApplication webApplication) => WebApplication = webApplication;
 
@@ -40,6 +40,8 @@ namespace Microsoft.Maui.Hosting
         /// <summary>The web host that stubs/Host serves the components from.</summary>
         public WebApplication WebApplication { get; }
         public IServiceProvider Services => WebApplication.Services;
+
+        public void Dispose() => ((IDisposable)WebApplication).Dispose();
     }
 }
 

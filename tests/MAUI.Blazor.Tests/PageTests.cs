@@ -15,8 +15,10 @@ using Xunit;
 namespace MAUI.Blazor.Tests;
 
 /// <summary>Each job through the page that offers it, with the app's services and the web API stand-in.</summary>
-public class PageTests
+public class PageTests : IDisposable
 {
+    public void Dispose() => TestApp.EndTest();
+
     static readonly TimeSpan Slow = TimeSpan.FromSeconds(60);
 
     [Fact]
@@ -211,7 +213,9 @@ public class PageTests
         cut.OnMarkupUpdated += (_, _) => listed |= cut.Markup.Contains("<td>letter.tiff</td>");
 
         cut.WaitForElement("button.btn-primary", Slow).Click();
-        cut.WaitForElement("button.btn-success").Click();
+        // As a user does, start once the page shows where it saves: it reads that after its pending list.
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find("#saveLocation").TextContent), Slow);
+        cut.Find("button.btn-success").Click();
 
         cut.WaitForAssertion(() => Assert.Contains("OCR Tamamlandı", cut.Markup), Slow);
         Assert.True(listed);

@@ -13,8 +13,10 @@ using Xunit;
 namespace MAUI.Blazor.Tests;
 
 /// <summary>The app's services against the web API stand-in, joined as MauiProgram joins them.</summary>
-public class ServiceTests
+public class ServiceTests : IDisposable
 {
+    public void Dispose() => TestApp.EndTest();
+
     [Fact]
     public async Task LoginStoresTheSessionAndAWrongPasswordToasts()
     {
@@ -121,12 +123,13 @@ public class ServiceTests
         Assert.Contains(await ocr.GetPendingOperations(), o => o.Id == operation.Id && o.PageCount == 2);
 
         Assert.Equal(operation.Id.ToString(), await completed.Task.WaitAsync(TimeSpan.FromSeconds(60)));
-        await ocr.ProcessAllFinishedTransactions();
+        // Two windows (or Connected and OcrCompleted at once) race for it: the PDF is saved once.
+        await Task.WhenAll(ocr.ProcessAllFinishedTransactions(), ocr.ProcessAllFinishedTransactions());
         var directory = await services.GetRequiredService<StorageService>().GetOrSetDefaulDirectory();
         var saved = Assert.Single(Directory.GetFiles(directory));
         Assert.Matches(@"letter-\d\d\.\d\d\.\d{4}-\d\d\.\d\d\.ocr\.pdf$", saved);
         var found = await services.GetRequiredService<SqliteHelper>().Search("PURPLE", "");
-        Assert.Contains(found, r => r.FullPath == saved);
+        Assert.Single(found, r => r.FullPath == saved);
     }
 
     [Fact]

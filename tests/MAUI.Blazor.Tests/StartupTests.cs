@@ -14,7 +14,7 @@ public class StartupTests
     [Fact]
     public void ContainerCreatesEveryInjectedServiceAndTranslateWorks()
     {
-        var app = MauiProgram.CreateMauiApp();
+        using var app = MauiProgram.CreateMauiApp();
         using var scope = app.Services.CreateScope();
         var injected = typeof(MauiProgram).Assembly.GetTypes()
             .Where(t => typeof(IComponent).IsAssignableFrom(t))

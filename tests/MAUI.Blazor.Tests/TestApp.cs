@@ -1,9 +1,12 @@
 using System.Diagnostics;
+using System.Reflection;
 using Bunit;
+using MAUI.Blazor.Components.Layout;
 using MAUI.Blazor.Constants;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace MAUI.Blazor.Tests;
@@ -20,6 +23,8 @@ public static class TestApp
 
     static Process backend;
     static string backendVersion;
+    /// <summary>What the running test built and started, stopped in reverse order when it ends.</summary>
+    static readonly List<Func<Task>> builtByTest = new();
 
     /// <summary>Starts the stand-in (again, when another latest version is asked for).</summary>
     public static void StartBackend(string latestVersion = "1.0.0")
@@ -69,9 +74,24 @@ public static class TestApp
     {
         StartBackend(latestVersion);
         ResetStorage();
-        var services = MauiProgram.CreateMauiApp().Services.CreateScope().ServiceProvider;
+        var app = MauiProgram.CreateMauiApp();
+        var scope = app.Services.CreateScope();
+        builtByTest.Add(() => { app.Dispose(); return Task.CompletedTask; });
+        // The scope's ConnectivityService stops its timer when the scope is disposed.
+        builtByTest.Add(() => { scope.Dispose(); return Task.CompletedTask; });
+        var services = scope.ServiceProvider;
         services.GetRequiredService<LocalizationService>().LoadTranslationsAsync().Wait();
         return services;
+    }
+
+    /// <summary>
+    /// Ends what the test built: each rendered MainLayout's hub connection (the layout keeps it for
+    /// the app's one window, so a later test's notices would reach it), its scope and its app.
+    /// </summary>
+    public static void EndTest()
+    {
+        for (var i = builtByTest.Count - 1; i >= 0; i--) builtByTest[i]().Wait();
+        builtByTest.Clear();
     }
 
     /// <summary>Signs in as the Login page does: UserService.Login, then AuthenticationState.LogInAsync.</summary>
@@ -96,6 +116,13 @@ public static class TestApp
         var context = new BunitContext();
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         context.Services.AddFallbackServiceProvider(services);
+        context.ComponentFactories.Add(() =>
+        {
+            var layout = new MainLayout();
+            builtByTest.Add(() => (typeof(MainLayout).GetField("_hubConnection", BindingFlags.Instance | BindingFlags.NonPublic)
+                .GetValue(layout) as HubConnection)?.DisposeAsync().AsTask() ?? Task.CompletedTask);
+            return layout;
+        });
         return context;
     }
 

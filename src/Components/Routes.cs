@@ -11,7 +11,7 @@ namespace MAUI.Blazor.Components
     /// Root component that wraps the router in cascading values, so every page can read connection
     /// state, API availability, last check time and sign-in state.
     /// </summary>
-    public class Routes : ComponentBase
+    public class Routes : ComponentBase, IDisposable
     {
         [Inject]
         private StorageService StorageService { get; set; } = default!;
@@ -117,10 +117,11 @@ namespace MAUI.Blazor.Components
         }
 
         /// <summary>
-        /// Detaches the connectivity and API handlers and stops monitoring.
+        /// Detaches the check, connectivity and API handlers and stops monitoring.
         /// </summary>
         public void Dispose()
         {
+            ConnectivityService.OnCheckCompleted -= HandleCheckCompleted;
             ConnectivityService.OnConnectivityChanged -= HandleConnectivityChange;
             ConnectivityService.OnApiStatusChecked -= HandleApiStatusChange;
             ConnectivityService.StopMonitoring();

@@ -82,10 +82,13 @@ namespace MAUI.Blazor.Contexts
         {
             IsLoggedIn = false;
             UserName = string.Empty;
-            // Only the access token and balance are removed; Credits, Email, the refresh token and
-            // the expiry keep their values.
+            Credits = 0;
+            Email = string.Empty;
+            // The whole session goes: access token, balance, refresh token and expiry.
             SecureStorage.Remove(JWT_KEY);
             SecureStorage.Remove(CREDITS_KEY);
+            SecureStorage.Remove(REFRESH_TOKEN_KEY);
+            SecureStorage.Remove(JWT_EXPIRATION_KEY);
 
             StateChanged?.Invoke();
         }

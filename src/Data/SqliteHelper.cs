@@ -72,10 +72,15 @@ public class SqliteHelper
 
     public async Task<List<OcrSearchRecord>> Search(string input1, string input2)
     {
-        // With both terms empty there is nothing to match, so no query runs.
-        if (string.IsNullOrEmpty(input1) && string.IsNullOrEmpty(input2))
+        // With both terms blank there is nothing to match, so no query runs.
+        if (string.IsNullOrWhiteSpace(input1) && string.IsNullOrWhiteSpace(input2))
         {
             return new List<OcrSearchRecord>();
+        }
+        // A blank first term gives way to the second, so no bare "%%" pattern matches every row.
+        if (string.IsNullOrWhiteSpace(input1))
+        {
+            (input1, input2) = (input2, input1);
         }
 
         var source = "Data Source=" + DB_PATH;
@@ -85,8 +90,7 @@ public class SqliteHelper
 
         using SqliteCommand command = connection.CreateCommand();
 
-        // input2 is tested for whitespace but input1 only for empty. A blank input2 is ignored,
-        // while a blank input1 still matches spaces.
+        // input1 holds a term here; a blank input2 is ignored.
         if (!string.IsNullOrWhiteSpace(input2))
         {
             command.CommandText = @"

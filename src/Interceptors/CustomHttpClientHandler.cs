@@ -68,20 +68,21 @@ public class CustomHttpClientHandler : DelegatingHandler
             }
 
             // Create a new HttpClient instance for token refresh
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             // Create the request body for token refresh
             var requestContent = new StringContent(JsonConvert.SerializeObject(new { refreshToken }), Encoding.UTF8, "application/json");
 
             // Send the token refresh request to your API endpoint
-            var response = await client.PostAsync(GlobalConstants.REFRESH_ENDPOINT, requestContent);
+            using var response = await client.PostAsync(GlobalConstants.REFRESH_ENDPOINT, requestContent);
             if (response.IsSuccessStatusCode)
             {
                 var json = await response.Content.ReadAsStringAsync();
                 // The reply is wrapped in ApiResultModel, and the token pair sits in Data.
                 var jwtResponse = JsonConvert.DeserializeObject<ApiResultModel<JwtAccessToken>>(json);
-                // Update the JWT and its expiration time in secure storage
+                // Update the JWT, the refresh token and the expiration time in secure storage
                 await SecureStorage.SetAsync(GlobalConstants.JWT_KEY, jwtResponse.Data.Token);
+                await SecureStorage.SetAsync(GlobalConstants.REFRESH_TOKEN_KEY, jwtResponse.Data.RefreshToken);
                 // Saved as text so SendAsync can read it back with DateTime.TryParse.
                 await SecureStorage.SetAsync(GlobalConstants.JWT_EXPIRATION_KEY, jwtResponse.Data.Expiration.ToString());
 

@@ -43,12 +43,12 @@ public class UserService
 
         var response = await httpClient.PostAsync("User/Login", content);
  
-        // On a failed status the error body is deserialized without a null check, so an empty body
-        // fails on reading ErrorMessage.
+        // On a failed status the error body is shown; an empty body becomes an unsuccessful model.
         if (!response.IsSuccessStatusCode)
         {
             var errorResult =
-                JsonConvert.DeserializeObject<ApiResultModel<JwtAccessToken>>(await response.Content.ReadAsStringAsync());
+                JsonConvert.DeserializeObject<ApiResultModel<JwtAccessToken>>(await response.Content.ReadAsStringAsync())
+                ?? new ApiResultModel<JwtAccessToken>() { IsSuccessful = false, ErrorMessage = response.ReasonPhrase };
             _toastService.ShowToast("error", "Hata", errorResult.ErrorMessage, 5000);
 
             return errorResult;
@@ -61,9 +61,13 @@ public class UserService
         if (result?.Data?.RefreshToken != null)
             await SecureStorage.SetAsync(GlobalConstants.REFRESH_TOKEN_KEY, result.Data.RefreshToken);
 
-        if (result != null)
+        if (result?.IsSuccessful == true)
         {
             _toastService.ShowToast("success", "Başarılı", "Giriş başarılı! Yönlendiriliyorsunuz.", 5000);
+        }
+        else
+        {
+            _toastService.ShowToast("error", "Hata", result?.ErrorMessage ?? "Giriş başarısız.", 5000);
         }
         
         // A null deserialization result becomes an unsuccessful model rather than null.

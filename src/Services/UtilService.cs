@@ -13,7 +13,11 @@ namespace MAUI.Blazor.Services
             var results = new List<string>();
 
             // Anahtar kelimelerin kümesini oluşturuyoruz
-            string keywordsPattern = string.Join("|", keywords.Where(i => !string.IsNullOrEmpty(i)));
+            string keywordsPattern = string.Join("|", keywords.Where(i => !string.IsNullOrWhiteSpace(i)).Select(Regex.Escape));
+            if (keywordsPattern.Length == 0)
+            {
+                return results;
+            }
 
             // Önceki kelimeleri ve sonraki kelimeleri almak için Regex deseni
             string pattern = $@"(\S+\s)?({keywordsPattern})(\s\S+(\s\S+){{0,{after}}})?";

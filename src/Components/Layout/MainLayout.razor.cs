@@ -369,14 +369,21 @@ public class MainLayout : LayoutComponentBase
     }
 
     /// <summary>
-    /// IsUpdating is reset only if DownloadMsixAsync returns normally; if it throws, the button
-    /// stays disabled.
+    /// IsUpdating is reset whether DownloadMsixAsync returns or throws; a failed download is
+    /// shown as a toast, so the button can be pressed again.
     /// </summary>
     private async Task StartUpdate()
     {
         IsUpdating = true;
         StateHasChanged();
-        await updateService.DownloadMsixAsync();
+        try
+        {
+            await updateService.DownloadMsixAsync();
+        }
+        catch (Exception)
+        {
+            toastService.ShowToast("error", "Hata", "Güncelleme indirilemedi.", 5000);
+        }
         IsUpdating = false;
         StateHasChanged();
     }
@@ -400,11 +407,14 @@ public class MainLayout : LayoutComponentBase
     {
         if (!authenticationState.IsLoggedIn)
         {
+            // A sign-out closes the previous user's connection.
+            if (_hubConnection != null) await _hubConnection.DisposeAsync();
             await JSRuntime.InvokeVoidAsync("log", "Not logged in to notification hub because user is not logged in.");
             return;
         }
         // Guards against a second connection when OnAuthChange fires during an earlier connect or
-        // while connected; in a Disconnected or Reconnecting state a new connection is built.
+        // while connected; in a Disconnected or Reconnecting state the old one is closed and a new
+        // connection is built.
         if (_hubConnection != null &&
             (_hubConnection.State == HubConnectionState.Connected ||
              _hubConnection.State == HubConnectionState.Connecting))
@@ -413,17 +423,16 @@ public class MainLayout : LayoutComponentBase
             return;
         }
 
-        var jwt = await SecureStorage.GetAsync(GlobalConstants.JWT_KEY);
-        var token = jwt;
+        if (_hubConnection != null) await _hubConnection.DisposeAsync();
 
         try
         {
             _hubConnection = new HubConnectionBuilder()
                 .WithUrl(GlobalConstants.HUB_URL, options =>
                 {
-                    // The token is read once here, so reconnects keep sending that same value even
-                    // after a session refresh.
-                    options.AccessTokenProvider = () => Task.FromResult(token);
+                    // The token is read at each connect, so reconnects send the one a session
+                    // refresh stored.
+                    options.AccessTokenProvider = () => SecureStorage.GetAsync(GlobalConstants.JWT_KEY);
                 })
                 .WithAutomaticReconnect(new[] { TimeSpan.Zero, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30), TimeSpan.FromMinutes(1) })
                 .Build();

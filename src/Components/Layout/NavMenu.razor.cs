@@ -85,9 +85,9 @@ namespace MAUI.Blazor.Components.Layout
             __builder.AddMarkupContent(11, "\r\n\r\n<input type=\"checkbox\" title=\"Navigation menu\" class=\"navbar-toggler\" b-o5rocka9zx>\r\n\r\n");
             __builder.OpenElement(12, "div");
             __builder.AddAttribute(13, "class", "nav-scrollable");
-            // Any click inside the menu clicks the toggler checkbox. On a narrow layout this
-            // closes the menu after a link is chosen.
-            __builder.AddAttribute(14, "onclick", "document.querySelector('.navbar-toggler').click()");
+            // Any click inside the menu but on a fold-out toggle clicks the toggler checkbox. On a
+            // narrow layout this closes the menu after a link is chosen.
+            __builder.AddAttribute(14, "onclick", "if (!event.target.closest('.dropdown-toggle')) document.querySelector('.navbar-toggler').click()");
             __builder.AddAttribute(15, "b-o5rocka9zx");
             __builder.OpenElement(16, "nav");
             __builder.AddAttribute(17, "class", "flex-column");

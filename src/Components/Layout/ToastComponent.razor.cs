@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 /// Renders a fixed stack of dismissible toasts; messages arrive through the ToastService OnShow
 /// event and live only in this component's list.
 /// </summary>
-public class ToastComponent : ComponentBase
+public class ToastComponent : ComponentBase, IDisposable
 {
     [Inject] private ToastService ToastService { get; set; }
     private List<ToastMessage> ToastMessages { get; set; } = new List<ToastMessage>();
@@ -68,6 +68,11 @@ public class ToastComponent : ComponentBase
     {
         // Subscribe to the OnShow event
         ToastService.OnShow += ShowToast;
+    }
+
+    public void Dispose()
+    {
+        ToastService.OnShow -= ShowToast;
     }
 
     /// <summary>

@@ -122,8 +122,7 @@ public class Login : ComponentBase
         try
         {
            var apiResult = await userService.Login( email, password );
-            // An unsuccessful result that does not throw leaves the page as it is, with no notice;
-            // only an exception reaches the toast below.
+            // An unsuccessful result leaves the page as it is; UserService.Login has shown its error.
             if( apiResult.IsSuccessful )
             {
                 // Stores token, credits, refresh token and expiry before navigating, so the home

@@ -20,9 +20,9 @@ public class OcrList : ComponentBase
     [Inject] private SqliteHelper sqliteHelper { get; set; }
 
     /// <summary>
-    /// Null until OnInitialized's await completes; BuildRenderTree enumerates it directly.
+    /// Empty until OnInitialized's await completes, which then renders the loaded records.
     /// </summary>
-    private List<OcrRecord> ocrRecords { get; set; }
+    private List<OcrRecord> ocrRecords { get; set; } = new List<OcrRecord>();
 
     protected override void BuildRenderTree( RenderTreeBuilder builder )
     {
@@ -84,12 +84,13 @@ public class OcrList : ComponentBase
     }
 
     /// <summary>
-    /// async void means the first render can run before the records load, and exceptions from the
-    /// query are not observed by the framework.
+    /// async void means the first render can run before the records load (it shows an empty list),
+    /// and exceptions from the query are not observed by the framework.
     /// </summary>
     protected override async void OnInitialized()
     {
         ocrRecords = await sqliteHelper.GetAllOcrsFromSql();
+        StateHasChanged();
         base.OnInitialized();
     }
 

@@ -64,8 +64,13 @@ public class LocalizationService
                         // parse it the same way offline.
                         await WriteToFileAsync(_translationsFilePath, json);
                         // The stamp is written only on a success status. Any other status leaves
-                        // the old stamp, so the next load asks the server again.
+                        // the old stamp and reads the cached file, so the next load asks the server
+                        // again.
                         await WriteToFileAsync(_lastUpdateFilePath, DateTime.UtcNow.ToString());
+                    }
+                    else
+                    {
+                        await LoadFromFileAsync();
                     }
                 }
                 catch

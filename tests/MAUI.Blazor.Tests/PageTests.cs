@@ -1,3 +1,4 @@
+using System.Reflection;
 using Bunit;
 using MAUI.Blazor.Components;
 using MAUI.Blazor.Components.Layout;
@@ -8,6 +9,7 @@ using MAUI.Blazor.Data;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
 using Xunit;
@@ -132,6 +134,10 @@ public class PageTests : IDisposable
         cut.Find("button.btn-primary").Click();
         cut.WaitForAssertion(() => Assert.True(File.Exists(package)), Slow);
         TestApp.StopBackend();
+
+        cut.Find("button.btn-primary").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Güncelleme indirilemedi.", cut.Markup), Slow);
+        Assert.False(cut.Find("button.btn-primary").HasAttribute("disabled"));
     }
 
     [Fact]
@@ -142,8 +148,10 @@ public class PageTests : IDisposable
         using var context = TestApp.Components(services);
         var authState = services.GetRequiredService<AuthenticationState>();
         var cut = context.Render<Routes>();
+        var hub = () => (HubConnection)typeof(MainLayout).GetField("_hubConnection", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(cut.FindComponent<MainLayout>().Instance);
 
         cut.WaitForElement(".bi-person-circle", Slow).Click();
+        cut.WaitForAssertion(() => Assert.Equal(HubConnectionState.Connected, hub().State), Slow);
         var profile = cut.WaitForElement(".profile-modal").TextContent;
         Assert.Contains("Deneme Kullanıcı", profile);
         Assert.Contains(TestApp.Email, profile);
@@ -158,6 +166,9 @@ public class PageTests : IDisposable
         cut.FindAll("button").Single(b => b.TextContent.Contains("Çıkış Yap")).Click();
         cut.WaitForAssertion(() => Assert.EndsWith("/login", context.Services.GetRequiredService<NavigationManager>().Uri));
         Assert.False(authState.IsLoggedIn);
+        Assert.Equal((0, ""), (authState.Credits, authState.Email));
+        Assert.Null(await SecureStorage.GetAsync(MAUI.Blazor.Constants.GlobalConstants.REFRESH_TOKEN_KEY));
+        cut.WaitForAssertion(() => Assert.Equal(HubConnectionState.Disconnected, hub().State));
     }
 
     [Fact]

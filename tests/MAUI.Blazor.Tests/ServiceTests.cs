@@ -27,6 +27,9 @@ public class ServiceTests : IDisposable
         var failed = await services.GetRequiredService<UserService>().Login(TestApp.Email, "wrong");
         Assert.False(failed.IsSuccessful);
         Assert.StartsWith("error: ", Assert.Single(toasts));
+        var notFound = await new UserService(new MissingPathClients(), services.GetRequiredService<ToastService>(), null).Login(TestApp.Email, TestApp.Password);
+        Assert.False(notFound.IsSuccessful);
+        Assert.Equal("error: Not Found", toasts.Last());
 
         await TestApp.SignIn(services);
         var restored = new AuthenticationState(null);
@@ -66,13 +69,17 @@ public class ServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task TranslationsLoadAndFallBackToTheCachedFileWhileTheApiIsDown()
+    public async Task TranslationsLoadAndFallBackToTheCachedFileWhenTheApiRefusesOrIsDown()
     {
         var services = TestApp.Services();
         File.Delete(Path.Combine(FileSystem.AppDataDirectory, "last_update.txt"));
         var online = services.GetRequiredService<LocalizationService>();
         await online.LoadTranslationsAsync();
         Assert.Equal("Hoş Geldiniz", online.T("Welcome"));
+
+        var refused = new LocalizationService(new MissingPathClients());
+        await refused.LoadTranslationsAsync();
+        Assert.Equal("Hoş Geldiniz", refused.T("Welcome"));
 
         TestApp.StopBackend();
         File.Delete(Path.Combine(FileSystem.AppDataDirectory, "last_update.txt"));
@@ -158,6 +165,12 @@ public class ServiceTests : IDisposable
             Assert.Equal(2, CountTiffPages(await tiff.Content.ReadAsByteArrayAsync()));
         }
         Assert.Equal(400, (int)(await converter.ConvertWordToTiff(TestApp.Upload("notes.docx"))).StatusCode);
+    }
+
+    /// <summary>Clients of a path the web API stand-in does not serve: 404 with an empty body.</summary>
+    sealed class MissingPathClients : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new() { BaseAddress = new Uri("http://127.0.0.1:5080/missing/") };
     }
 
     /// <summary>Counts the images of a little-endian TIFF by following its chain of IFDs.</summary>

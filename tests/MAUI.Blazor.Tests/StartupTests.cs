@@ -59,10 +59,14 @@ public class StartupTests
         Assert.Equal(new[] { "brown fox jumps over the" }, results.Single(r => r.FileName == "new").Matches);
         Assert.Equal(new[] { "old invoice text" }, results.Single(r => r.FileName == "old").Matches);
         Assert.Empty(await sqlite.Search("", ""));
+        Assert.Equal(new[] { "new" }, (await sqlite.Search("", "fox")).Select(r => r.FileName));
 
         var added = (await sqlite.GetAllOcrsFromSql()).Single(r => r.FileName == "new");
         Assert.Matches("^[0-9a-f]{32}$", added.Id);
         await sqlite.RemoveOcrById(added.Id);
         Assert.Equal(new[] { "old" }, (await sqlite.GetAllOcrsFromSql()).Select(r => r.FileName));
+
+        sqlite.AddOcrToSql("plus", "/docs/plus.pdf", "notes on C++ (templates) for beginners");
+        Assert.Equal(new[] { "on C++ (templates) for beginners" }, (await sqlite.Search("c++", "")).Single().Matches);
     }
 }

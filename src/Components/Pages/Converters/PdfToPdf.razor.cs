@@ -1,4 +1,5 @@
 using MAUI.Blazor.Data;
+using MAUI.Blazor.Entities;
 using MAUI.Blazor.Models;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
@@ -18,7 +19,7 @@ using System.Threading.Tasks;
 namespace MAUI.Blazor.Components.Pages.Converters
 {
     [Route("/pdf-to-pdf")]
-    public class PdfToPdf : ComponentBase
+    public class PdfToPdf : ComponentBase, IDisposable
     {
         #region Services
 
@@ -173,6 +174,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     // The lambda captures the current pair, so each checkbox reports its own
                     // language code.
                     builder.AddAttribute(63, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => OnLanguageSelectionChanged(lang.Value, e)));
+                    // The browser's own tick is taken into the last render, so a refused third
+                    // language is unticked again by the next one.
+                    builder.SetUpdatesAttributeName("checked");
                     builder.CloseElement();
                     builder.AddMarkupContent(64, "\r\n                                ");
                     builder.OpenElement(65, "label");
@@ -419,11 +423,14 @@ namespace MAUI.Blazor.Components.Pages.Converters
             return $"{size:0.##} {units[unitIndex]}";
         }
 
-        protected override async void OnInitialized()
+        private Action<string> onOcrCompleted;
+
+        protected override async Task OnInitializedAsync()
         {
-            // The subscription is made on every initialization of the page. The handler matches
-            // the notified id against the OperationId values set in StartProcess.
-            signalRService.OcrCompleted += async (id) =>
+            // The subscription is made on every initialization of the page and removed in
+            // Dispose. The handler matches the notified id against the OperationId values set in
+            // StartProcess.
+            onOcrCompleted = async (id) =>
             {
                 Guid docId = Guid.Empty;
                 // When the id does not parse, docId stays Guid.Empty and the lookup runs with that
@@ -438,6 +445,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 // the table reflects the service state after any notification.
                 await GetTransactions();
             };
+            signalRService.OcrCompleted += onOcrCompleted;
 
             // Loads pending operations before the default directory is read, so the operations
             // table can render before the save path is known.
@@ -447,6 +455,11 @@ namespace MAUI.Blazor.Components.Pages.Converters
             outputFilePath = await storageService.GetOrSetDefaulDirectory();
             StateHasChanged();
             base.OnInitialized();
+        }
+
+        public void Dispose()
+        {
+            signalRService.OcrCompleted -= onOcrCompleted;
         }
 
         private async Task GetTransactions()
@@ -537,9 +550,10 @@ namespace MAUI.Blazor.Components.Pages.Converters
             isProcessing = true;
 
             // Files are processed one after another. Each file's conversion and OCR request finish
-            // before the next file starts.
-            foreach (var item in filePaths)
+            // before the next file starts. A Reset or a new pick ends the run at the next file.
+            foreach (var item in filePaths.ToList())
             {
+                if (!filePaths.Contains(item)) break;
                 // Waits 500 ms before each file, so the status change from the previous file is
                 // rendered before new work begins.
                 await Task.Delay(500);
@@ -611,14 +625,22 @@ namespace MAUI.Blazor.Components.Pages.Converters
                                 StateHasChanged();
                             }
                         }
+                        else
+                        {
+                            // A refused request fails this file and shows the service's reason.
+                            item.Status = "Failed";
+                            toastService.ShowToast("error", "Error".Translate(), JsonConvert.DeserializeObject<ApiResultModel<LongOcrResult>>(longOcrResult)?.ErrorMessage ?? longOcrResponse.ReasonPhrase, 5000);
+                            StateHasChanged();
+                        }
                     }
 
                     // Runs for both success and failure of the OCR request, after the TIFF stream
-                    // has been disposed.
+                    // has been disposed; the empty temp file goes with it.
                     if (File.Exists(updatedFilePath))
                     {
                         System.IO.File.Delete(updatedFilePath);
                     }
+                    File.Delete(tempFilePath);
                 }
             }
         }

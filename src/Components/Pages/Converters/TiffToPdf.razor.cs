@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Data;
+using MAUI.Blazor.Entities;
 using MAUI.Blazor.Models;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
@@ -21,7 +22,7 @@ using Newtonsoft.Json;
 namespace MAUI.Blazor.Components.Pages.Converters
 {
     [Route("/tiff-to-pdf")]
-    public class TiffToPdf : ComponentBase
+    public class TiffToPdf : ComponentBase, IDisposable
     {
         List<SelectedFile> filePaths = new List<SelectedFile>();
         List<OcrOperation> ocrOperations = new List<OcrOperation>();
@@ -175,6 +176,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     // The foreach variable is fresh on each iteration, so each callback passes its
                     // own language code.
                     builder.AddAttribute(64, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => OnLanguageSelectionChanged(lang.Value, e)));
+                    // The browser's own tick is taken into the last render, so a refused third
+                    // language is unticked again by the next one.
+                    builder.SetUpdatesAttributeName("checked");
                     builder.CloseElement();
                     builder.OpenElement(66, "label");
                     builder.AddAttribute(67, "class", "form-check-label");
@@ -367,7 +371,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             {
                 // Adding is refused once two codes are held. The list is left unchanged and only
                 // the error text is set, so the re-render takes the checked state from
-                // selectedLanguages again.
+                // selectedLanguages again and unticks the box.
                 if (selectedLanguages.Count >= 2)
                 {
                     languageSelectionError = "En fazla iki dil seçebilirsiniz.";
@@ -411,12 +415,14 @@ namespace MAUI.Blazor.Components.Pages.Converters
             return $"{len:0.##} {sizes[order]}";
         }
 
-        protected override async void OnInitialized()
+        private Action<string> onOcrCompleted;
+
+        protected override async Task OnInitializedAsync()
         {
-            // The handler stays subscribed to the shared SignalR service and is called for any
-            // completed job. Only a selected file whose OperationId equals the parsed id is marked
-            // done. The pending list is refreshed in every case.
-            signalRService.OcrCompleted += async (id) => { 
+            // The handler stays subscribed to the shared SignalR service until Dispose and is
+            // called for any completed job. Only a selected file whose OperationId equals the
+            // parsed id is marked done. The pending list is refreshed in every case.
+            onOcrCompleted = async (id) => { 
                 // If the id does not parse, no exception is raised. The lookup below then simply
                 // matches whatever carries the resulting default Guid.
                 _ = Guid.TryParse(id, out Guid guid);
@@ -424,12 +430,18 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 if (file != null) file.Completed = true;
                 await GetTransactions();
             };
+            signalRService.OcrCompleted += onOcrCompleted;
             // The pending jobs are loaded before the save directory, and the page re-renders once
             // both are in place.
             await GetTransactions();
             outputFilePath = await storageService.GetOrSetDefaulDirectory();
             StateHasChanged();
             base.OnInitialized();
+        }
+
+        public void Dispose()
+        {
+            signalRService.OcrCompleted -= onOcrCompleted;
         }
 
         private async Task GetTransactions()
@@ -527,9 +539,10 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 // Reset.
                 isProcessing = true;
                 // Files are uploaded one at a time. Each request is awaited before the next file
-                // is opened.
-                foreach (var item in filePaths)
+                // is opened. A Reset or a new pick ends the run at the next file.
+                foreach (var item in filePaths.ToList())
                 {
+                    if (!filePaths.Contains(item)) break;
                     // The "using var" declarations dispose the stream and form content at the end
                     // of each iteration, after the response has been awaited.
                     using var fileStream = File.OpenRead(item.FilePath);
@@ -564,7 +577,13 @@ namespace MAUI.Blazor.Components.Pages.Converters
                             StateHasChanged();
                         }
                     }
-                    
+                    else
+                    {
+                        // A refused upload fails this file and shows the service's reason.
+                        item.Status = "Failed";
+                        toastService.ShowToast("error", Translate("Error"), JsonConvert.DeserializeObject<ApiResultModel<LongOcrResult>>(await response.Content.ReadAsStringAsync())?.ErrorMessage ?? response.ReasonPhrase, 5000);
+                        StateHasChanged();
+                    }
                 }
             }
         }

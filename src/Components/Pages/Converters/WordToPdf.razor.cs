@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Data;
+using MAUI.Blazor.Entities;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
 using MAUI.Blazor.Services.SignalR;
@@ -17,7 +18,7 @@ using System.Threading.Channels;
 namespace MAUI.Blazor.Components.Pages.Converters;
 
 [Route("/word-to-pdf")]
-public partial class WordToPdf
+public partial class WordToPdf : IDisposable
 {
     [Inject] private IJSRuntime JSRuntime { get; set; }
     [Inject] FileConverterService fileConverterService { get; set; }
@@ -81,8 +82,8 @@ public partial class WordToPdf
     {
         if ((bool)e.Value)
         {
-            // At most two languages may be checked; the box stays visually checked because the
-            // list is not changed, and checked is recomputed only on the next render.
+            // At most two languages may be checked; the list is not changed, and the bound checked
+            // value unticks the box again on the next render.
             if (selectedLanguages.Count >= 2)
             {
                 languageSelectionError = "En fazla iki dil seçebilirsiniz.";
@@ -131,15 +132,16 @@ public partial class WordToPdf
         return $"{size:0.##} {suffixes[order]}";
     }
 
+    private Action<string> onOcrCompleted;
+
     /// <summary>
-    /// async void means OnInitialized returns before the awaits finish; the explicit
-    /// StateHasChanged calls are what make the page show the loaded data.
+    /// The renderer awaits this, so a failure while loading reaches it; the explicit
+    /// StateHasChanged calls show the loaded data as it arrives.
     /// </summary>
-    protected override async void OnInitialized()
+    protected override async Task OnInitializedAsync()
     {
-        // The handler is attached on every initialization of the page and nothing shown detaches
-        // it, so each visit adds another subscription to the same service event.
-        signalRService.OcrCompleted += async (string id) =>
+        // The handler is attached on every initialization of the page and detached in Dispose.
+        onOcrCompleted = async (string id) =>
         {
             // If the id does not parse, guid stays Guid.Empty and only matches a file whose
             // OperationId was never set, if OperationId defaults to the empty Guid.
@@ -155,12 +157,18 @@ public partial class WordToPdf
             // operations drop out of the table.
             await GetTransactions();
         };
+        signalRService.OcrCompleted += onOcrCompleted;
         await GetTransactions();
 
         this.outputFilePath = await storageService.GetOrSetDefaulDirectory();
 
         StateHasChanged();
         base.OnInitialized();
+    }
+
+    public void Dispose()
+    {
+        signalRService.OcrCompleted -= onOcrCompleted;
     }
 
     private async Task GetTransactions()
@@ -243,8 +251,10 @@ public partial class WordToPdf
             }
 
             isProcessing = true;
-            foreach (var item in filePaths)
+            // A Reset or a new pick ends the run at the next file.
+            foreach (var item in filePaths.ToList())
             {
+                if (!filePaths.Contains(item)) break;
                 // The fixed half-second wait before each file only delays the start of that file's
                 // processing.
                 await Task.Delay(500);
@@ -275,9 +285,8 @@ public partial class WordToPdf
                 item.Status = "Conversion finished, starting ocr process";
                 StateHasChanged();
 
-                // GetTempFileName creates an empty file at the returned path; only the .tiff path
-                // derived from it is deleted below, so that empty file stays in the temp folder
-                // for every converted document.
+                // GetTempFileName creates an empty file at the returned path; it is deleted below
+                // together with the .tiff path derived from it.
                 string tempFilePath = Path.GetTempFileName();
                 var bytes = await response.Content.ReadAsByteArrayAsync();
                 // The bytes returned by the conversion service are written to a .tiff sibling of
@@ -322,13 +331,21 @@ public partial class WordToPdf
                             StateHasChanged();
                         }
                     }
+                    else
+                    {
+                        // A refused request fails this file and shows the service's reason.
+                        item.Status = "Failed";
+                        toastService.ShowToast("error", "Error".Translate(), JsonConvert.DeserializeObject<ApiResultModel<LongOcrResult>>(await tiffRes.Content.ReadAsStringAsync())?.ErrorMessage ?? tiffRes.ReasonPhrase, 5000);
+                        StateHasChanged();
+                    }
                 }
 
 
                 // This cleanup runs only after the OCR request has finished; if the conversion
                 // fails the loop returns before writing a .tiff, and if the OCR call throws this
-                // line is skipped and the file remains.
+                // line is skipped and the file remains. The empty temp file goes with it.
                 if (File.Exists(path)) File.Delete(path);
+                File.Delete(tempFilePath);
             }
         }
     }

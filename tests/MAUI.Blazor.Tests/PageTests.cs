@@ -9,6 +9,7 @@ using MAUI.Blazor.Data;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
@@ -232,6 +233,65 @@ public class PageTests : IDisposable
         Assert.True(listed);
         var saved = Assert.Single(Directory.GetFiles(await services.GetRequiredService<StorageService>().GetOrSetDefaulDirectory()));
         Assert.Matches(@"letter-[\d.-]+\.ocr\.pdf$", saved);
+    }
+
+    [Theory]
+    [InlineData(typeof(TiffToPdf), "letter.tiff")]
+    [InlineData(typeof(PdfToPdf), "letter.pdf")]
+    [InlineData(typeof(WordToPdf), "letter.docx")]
+    public async Task ALongOperationWithoutCreditsFailsWithTheReason(Type page, string input)
+    {
+        var services = TestApp.Services();
+        var email = $"poor-{Guid.NewGuid():N}@example.com";
+        services.GetRequiredService<UserService>().Register("Kredisiz", email, "secret");
+        await TestApp.SignIn(services, email, "secret");
+        TestApp.PickerHolds(input);
+        var messages = new List<string>();
+        services.GetRequiredService<ToastService>().OnShow += (_, _, message, _) => messages.Add(message);
+        using var context = TestApp.Components(services);
+        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+
+        cut.Find("button.btn-primary").Click();
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find("#saveLocation").TextContent), Slow);
+        cut.Find("button.btn-success").Click();
+
+        cut.WaitForAssertion(() => Assert.Equal("Başarısız", cut.Find(".progress-bar").TextContent), Slow);
+        Assert.Equal("Yetersiz kredi.", Assert.Single(messages));
+    }
+
+    [Theory]
+    [InlineData(typeof(TiffToPdf), "letter.tiff")]
+    [InlineData(typeof(PdfToPdf), "letter.pdf")]
+    [InlineData(typeof(WordToPdf), "letter.docx")]
+    public async Task ResetWhileConvertingEndsTheRunAndALeftPageHearsNoMoreNotices(Type page, string input)
+    {
+        var services = TestApp.Services();
+        await TestApp.SignIn(services);
+        TestApp.PickerHolds(input);
+        var folder = Environment.GetEnvironmentVariable("FILEPICKER_FOLDER");
+        File.Copy(Path.Combine(folder, input), Path.Combine(folder, "second-" + input));
+        var authState = services.GetRequiredService<AuthenticationState>();
+        var credits = authState.Credits;
+        using var context = TestApp.Components(services);
+        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+
+        cut.Find("button.btn-primary").Click();
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find("#saveLocation").TextContent), Slow);
+        Task run = null;
+        // Start, then Reset while its first request is under way, before any reply is handled.
+        await cut.InvokeAsync(() =>
+        {
+            run = cut.Find("button.btn-success").ClickAsync(new MouseEventArgs());
+            cut.Find("button.btn-danger").Click();
+        });
+        await run.WaitAsync(Slow);
+
+        // The file under way when Reset came is charged (two pages); the second is not sent.
+        Assert.False(context.Renderer.UnhandledException.IsCompleted);
+        Assert.Equal(credits - 2, authState.Credits);
+        await context.DisposeComponentsAsync();
+        Assert.Null(typeof(MAUI.Blazor.Services.SignalR.SignalRService).GetField("OcrCompleted", BindingFlags.Instance | BindingFlags.NonPublic)
+            .GetValue(services.GetRequiredService<MAUI.Blazor.Services.SignalR.SignalRService>()));
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Data;
+using MAUI.Blazor.Entities;
 using MAUI.Blazor.Models;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
@@ -191,6 +192,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     // Each foreach iteration has its own lang, so every handler receives the code
                     // of its own checkbox.
                     builder.AddAttribute(63, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => OnLanguageSelectionChanged(lang.Value, e)));
+                    // The browser's own tick is taken into the last render, so a refused third
+                    // language is unticked again by the next one.
+                    builder.SetUpdatesAttributeName("checked");
                     builder.CloseElement();
                     builder.OpenElement(65, "label");
                     builder.AddAttribute(66, "class", "form-check-label");
@@ -216,6 +220,8 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.OpenElement(74, "button");
                 builder.AddAttribute(75, "class", "btn btn-danger px-4");
                 builder.AddAttribute(76, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartProcess));
+                // Prevents a second run over the same files while one is under way.
+                builder.AddAttribute(110, "disabled", isProcessing);
                 builder.AddContent(77, "Start Conversion".Translate());
                 builder.CloseElement();
                 builder.CloseElement();
@@ -399,8 +405,10 @@ namespace MAUI.Blazor.Components.Pages.Converters
             try
             {
                 // Files are processed one after another, in pick order.
-                foreach (var filePath in filePaths)
+                // A new pick during the run ends it at the next file.
+                foreach (var filePath in filePaths.ToList())
                 {
+                    if (!filePaths.Contains(filePath)) break;
                     await Task.Delay(1500);
                     // Raising Progress from 0 to 1 switches this row from "In queue" to a progress
                     // bar.
@@ -411,7 +419,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     // tick, capped at 100. It reaches 100% at the earliest about 50 seconds after
                     // start. The real steps below jump the value to 50 and 75, and the timer keeps
                     // adding from there.
-                    var progressTimer = new Timer(_ =>
+                    using var progressTimer = new Timer(_ =>
                     {
                         if (filePath.Progress > 100)
                             return;
@@ -508,22 +516,25 @@ namespace MAUI.Blazor.Components.Pages.Converters
                         }
                         else
                         {
-                            // A rejected upload sets neither Completed nor HasError, so the row
-                            // keeps its moving progress bar.
+                            // A rejected upload marks the row failed and shows the service's reason.
                             var errorContent = await resultMessage.Content.ReadAsStringAsync();
                             ocrResult = $"Hata oluştu: {errorContent}";
+                            filePath.HasError = true;
+                            toastService.ShowToast("error", "Error".Translate(), Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResultModel<OcrResult>>(errorContent)?.ErrorMessage ?? resultMessage.ReasonPhrase, 5000);
                         }
 
                         progressTimer.Dispose();
                     }
                 }
 
-                // Shown once, after every file has been attempted, whatever each file's outcome.
-                toastService.ShowToast("success", "OcrFeedbackTitle".Translate(), "OcrFeedbackWithoutName".Translate(), 5000);
+                // Shown once, after every file has been attempted, when each file was saved.
+                if (filePaths.All(f => f.Completed))
+                    toastService.ShowToast("success", "OcrFeedbackTitle".Translate(), "OcrFeedbackWithoutName".Translate(), 5000);
             }
             catch (Exception ex)
             {
                 ocrResult = $"Hata: {ex.Message}";
+                toastService.ShowToast("error", "Error".Translate(), ex.Message, 5000);
             }
             finally
             {

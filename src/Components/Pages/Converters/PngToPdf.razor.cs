@@ -1,5 +1,6 @@
 using MAUI.Blazor.Contexts;
 using MAUI.Blazor.Data;
+using MAUI.Blazor.Entities;
 using MAUI.Blazor.Models;
 using MAUI.Blazor.Services;
 using MAUI.Blazor.Services.Localization;
@@ -177,6 +178,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     // lang is a fresh variable on each iteration, so each handler captures its own
                     // code.
                     builder.AddAttribute(64, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, (ChangeEventArgs e) => OnLanguageSelectionChanged(lang.Value, e)));
+                    // The browser's own tick is taken into the last render, so a refused third
+                    // language is unticked again by the next one.
+                    builder.SetUpdatesAttributeName("checked");
                     builder.CloseElement();
                     builder.AddMarkupContent(65, "\r\n                                    ");
                     builder.OpenElement(66, "label");
@@ -203,6 +207,8 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.OpenElement(76, "button");
                 builder.AddAttribute(77, "class", "btn btn-danger px-4");
                 builder.AddAttribute(78, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, StartProcess));
+                // Prevents a second run over the same files while one is under way.
+                builder.AddAttribute(112, "disabled", isProcessing);
                 builder.AddContent(79, TranslationExtensions.Translate("Start Conversion"));
                 builder.CloseElement();
                 builder.CloseElement();
@@ -368,8 +374,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
         /// <summary>
         /// Files are handled one at a time, in list order. isProcessing hides the per-file remove
-        /// icons so the list cannot change while this loop walks it. Nothing in this method sets it
-        /// back to false.
+        /// icons and disables Start until the run ends; a new pick ends the run at the next file.
         /// </summary>
         private async Task StartProcess()
         {
@@ -390,8 +395,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             try
             {
-                foreach (var filePath in filePaths)
+                foreach (var filePath in filePaths.ToList())
                 {
+                    if (!filePaths.Contains(filePath)) break;
                     // Progress stays 0 during this wait, so the row shows "In queue". Setting it
                     // to 1 switches the row to the numeric bar, because the render branch needs
                     // Progress >= 1.
@@ -402,7 +408,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     // as a visual estimate while the service works. From 1 it reaches 100 after
                     // about 50 seconds. The fixed stages below (50, 75, 100) overwrite whatever it
                     // has reached, so the bar can jump backwards.
-                    var timer = new Timer(state =>
+                    using var timer = new Timer(state =>
                     {
                         // Once Progress is 100 the increment below takes it to 101 and the cap
                         // resets it to 100. It therefore stays at 100 and keeps re-rendering until
@@ -491,24 +497,35 @@ namespace MAUI.Blazor.Components.Pages.Converters
                             filePath.Completed = true;
                             StateHasChanged();
                         }
+                        else
+                        {
+                            filePath.HasError = true;
+                        }
                     }
                     else
                     {
                         var error = await response.Content.ReadAsStringAsync();
                         ocrResult = $"Hata oluştu: {error}";
+                        filePath.HasError = true;
+                        toastService.ShowToast("error", TranslationExtensions.Translate("Error"), JsonConvert.DeserializeObject<ApiResultModel<OcrResult>>(error)?.ErrorMessage ?? response.ReasonPhrase, 5000);
                     }
-                    // Each file gets its own timer, which is stopped only after that file's
-                    // requests and save have returned.
+                    // Each file gets its own timer, which is stopped after that file's requests and
+                    // save have returned, or when they throw.
                     timer.Dispose();
                 }
 
-                // The toast appears after the loop finishes, whatever the outcome of each file.
-                // Only an exception skips it.
-                toastService.ShowToast("success", TranslationExtensions.Translate("OcrFeedbackTitle"), TranslationExtensions.Translate("OcrFeedbackWithoutName"), 5000);
+                // The toast appears after the loop finishes, when each file was saved.
+                if (filePaths.All(f => f.Completed))
+                    toastService.ShowToast("success", TranslationExtensions.Translate("OcrFeedbackTitle"), TranslationExtensions.Translate("OcrFeedbackWithoutName"), 5000);
             }
             catch (Exception ex)
             {
                 ocrResult = $"Hata: {ex.Message}";
+                toastService.ShowToast("error", TranslationExtensions.Translate("Error"), ex.Message, 5000);
+            }
+            finally
+            {
+                isProcessing = false;
             }
         }
     }

@@ -199,14 +199,50 @@ public class PageTests : IDisposable
         cut.Find("button").Click();
         cut.Find("#lang_Almanca").Change(true);
         Assert.Contains("En fazla iki dil seçebilirsiniz.", cut.Markup);
-        cut.FindAll("button").Single(b => b.TextContent == "Dönüştürmeyi Başlat").Click();
+        var start = () => cut.FindAll("button").Single(b => b.TextContent == "Dönüştürmeyi Başlat");
+        start().Click();
+        Assert.True(start().HasAttribute("disabled"));
 
         cut.WaitForElement(".bi-check", Slow);
+        cut.WaitForAssertion(() => Assert.False(start().HasAttribute("disabled")));
         var saved = Assert.Single(Directory.GetFiles(await services.GetRequiredService<StorageService>().GetOrSetDefaulDirectory()));
         Assert.Matches(@"invoice-\d\d\.\d\d\.\d{4}-\d\d\.\d\d\.ocr\.pdf$", saved);
         var row = (await services.GetRequiredService<SqliteHelper>().GetAllOcrsFromSql()).Single(r => r.FullPath == saved);
         Assert.Contains("INVOICE ZEBRA", row.Content);
         Assert.Equal(credits - 1, services.GetRequiredService<AuthenticationState>().Credits);
+    }
+
+    [Theory]
+    [InlineData(typeof(JpgToPdf), "invoice.jpg")]
+    [InlineData(typeof(PngToPdf), "invoice.png")]
+    public async Task AnImagePageTakesANewPickDuringARunAndMarksARefusedFileFailed(Type page, string input)
+    {
+        var services = TestApp.Services();
+        var email = $"poor-{Guid.NewGuid():N}@example.com";
+        services.GetRequiredService<UserService>().Register("Kredisiz", email, "secret");
+        await TestApp.SignIn(services, email, "secret");
+        TestApp.PickerHolds(input);
+        var errors = new List<string>();
+        services.GetRequiredService<ToastService>().OnShow += (type, _, message, _) => { if (type == "error") errors.Add(message); };
+        using var context = TestApp.Components(services);
+        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+        var start = () => cut.FindAll("button").Single(b => b.TextContent == "Dönüştürmeyi Başlat");
+
+        cut.Find("button").Click();
+        Task run = null;
+        await cut.InvokeAsync(() =>
+        {
+            run = start().ClickAsync(new MouseEventArgs());
+            cut.Find("button").Click();
+        });
+        await run.WaitAsync(Slow);
+        // The file under way when the pick came is refused with its reason; the run ends there.
+        Assert.Equal(new[] { "Yetersiz kredi." }, errors);
+        Assert.Contains("Sırada", cut.Markup);
+
+        start().Click();
+        cut.WaitForAssertion(() => Assert.Contains("OCR Yapılamadı.", cut.Markup), Slow);
+        Assert.Equal(2, errors.Count);
     }
 
     [Theory]

@@ -218,9 +218,7 @@ public class PageTests : IDisposable
     public async Task AnImagePageTakesANewPickDuringARunAndMarksARefusedFileFailed(Type page, string input)
     {
         var services = TestApp.Services();
-        var email = $"poor-{Guid.NewGuid():N}@example.com";
-        services.GetRequiredService<UserService>().Register("Kredisiz", email, "secret");
-        await TestApp.SignIn(services, email, "secret");
+        await TestApp.SignInWithoutCredits(services);
         TestApp.PickerHolds(input);
         var errors = new List<string>();
         services.GetRequiredService<ToastService>().OnShow += (type, _, message, _) => { if (type == "error") errors.Add(message); };
@@ -278,9 +276,7 @@ public class PageTests : IDisposable
     public async Task ALongOperationWithoutCreditsFailsWithTheReason(Type page, string input)
     {
         var services = TestApp.Services();
-        var email = $"poor-{Guid.NewGuid():N}@example.com";
-        services.GetRequiredService<UserService>().Register("Kredisiz", email, "secret");
-        await TestApp.SignIn(services, email, "secret");
+        await TestApp.SignInWithoutCredits(services);
         TestApp.PickerHolds(input);
         var messages = new List<string>();
         services.GetRequiredService<ToastService>().OnShow += (_, _, message, _) => messages.Add(message);

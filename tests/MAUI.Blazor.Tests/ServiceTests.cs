@@ -143,9 +143,7 @@ public class ServiceTests : IDisposable
     public async Task AUserWithoutCreditsIsRefused()
     {
         var services = TestApp.Services();
-        var email = $"poor-{Guid.NewGuid():N}@example.com";
-        services.GetRequiredService<UserService>().Register("Kredisiz", email, "secret");
-        await TestApp.SignIn(services, email, "secret");
+        await TestApp.SignInWithoutCredits(services);
 
         var response = await services.GetRequiredService<OcrService>().GetTiffOcrResultAsync(TestApp.Upload("letter.tiff"));
         Assert.Equal(400, (int)response.StatusCode);

@@ -101,6 +101,14 @@ public static class TestApp
         await services.GetRequiredService<AuthenticationState>().LogInAsync(result.Data.Token, email, result.Data.Credits, result.Data.RefreshToken, result.Data.Expiration);
     }
 
+    /// <summary>Registers a new user, who starts without credits, and signs in as that user.</summary>
+    public static async Task SignInWithoutCredits(IServiceProvider services)
+    {
+        var email = $"poor-{Guid.NewGuid():N}@example.com";
+        services.GetRequiredService<UserService>().Register("Kredisiz", email, "secret");
+        await SignIn(services, email, "secret");
+    }
+
     public static MultipartFormDataContent Upload(string fileName, string language = "tur+eng+enm")
     {
         var content = new MultipartFormDataContent();

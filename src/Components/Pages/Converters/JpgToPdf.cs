@@ -156,8 +156,8 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.OpenElement(40, "span");
                 builder.AddAttribute(41, "id", "saveLocation");
                 builder.AddAttribute(42, "class", "text-primary fw-semibold");
-                // This may be null on the first render, because OnInitialized fills it without the
-                // render waiting for it.
+                // This may be null on the first render, because OnInitializedAsync fills it without
+                // the first render waiting for it.
                 builder.AddContent(43, outputFilePath);
                 builder.CloseElement();
                 builder.CloseElement();
@@ -339,9 +339,10 @@ namespace MAUI.Blazor.Components.Pages.Converters
         }
 
         /// <summary>
-        /// async void: the first render can happen before the default directory has arrived.
+        /// The first render can happen before the default directory has arrived; the renderer
+        /// awaits this, so it renders again once it has, and a failure reaches it.
         /// </summary>
-        protected override async void OnInitialized()
+        protected override async Task OnInitializedAsync()
         {
             outputFilePath = await storageService.GetOrSetDefaulDirectory();
             base.OnInitialized();

@@ -335,10 +335,11 @@ namespace MAUI.Blazor.Components.Pages.Converters
         }
 
         /// <summary>
-        /// async void lets the first render happen before the directory lookup returns, so
-        /// outputFilePath can still be null then. The value appears only on a later render.
+        /// The first render can happen before the directory lookup returns, so outputFilePath can
+        /// still be null then. The renderer awaits this, so it renders again once the value is in,
+        /// and a failure reaches it.
         /// </summary>
-        protected override async void OnInitialized()
+        protected override async Task OnInitializedAsync()
         {
             outputFilePath = await storageService.GetOrSetDefaulDirectory();
             base.OnInitialized();

@@ -137,8 +137,8 @@ public class PageTests : IDisposable
         TestApp.StopBackend();
 
         cut.Find("button.btn-primary").Click();
-        cut.WaitForAssertion(() => Assert.Contains("Güncelleme indirilemedi.", cut.Markup), Slow);
-        Assert.False(cut.Find("button.btn-primary").HasAttribute("disabled"));
+        cut.WaitForAssertion(() => Assert.False(cut.Find("button.btn-primary").HasAttribute("disabled")), Slow);
+        Assert.Contains("Güncelleme indirilemedi.", cut.Markup);
     }
 
     [Fact]

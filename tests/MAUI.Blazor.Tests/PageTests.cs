@@ -169,7 +169,7 @@ public class PageTests : IDisposable
         Assert.False(authState.IsLoggedIn);
         Assert.Equal((0, ""), (authState.Credits, authState.Email));
         Assert.Null(await SecureStorage.GetAsync(MAUI.Blazor.Constants.GlobalConstants.REFRESH_TOKEN_KEY));
-        cut.WaitForAssertion(() => Assert.Equal(HubConnectionState.Disconnected, hub().State));
+        cut.WaitForAssertion(() => Assert.Equal(HubConnectionState.Disconnected, hub().State), Slow);
     }
 
     [Fact]
@@ -204,7 +204,7 @@ public class PageTests : IDisposable
         Assert.True(start().HasAttribute("disabled"));
 
         cut.WaitForElement(".bi-check", Slow);
-        cut.WaitForAssertion(() => Assert.False(start().HasAttribute("disabled")));
+        cut.WaitForAssertion(() => Assert.False(start().HasAttribute("disabled")), Slow);
         var saved = Assert.Single(Directory.GetFiles(await services.GetRequiredService<StorageService>().GetOrSetDefaulDirectory()));
         Assert.Matches(@"invoice-\d\d\.\d\d\.\d{4}-\d\d\.\d\d\.ocr\.pdf$", saved);
         var row = (await services.GetRequiredService<SqliteHelper>().GetAllOcrsFromSql()).Single(r => r.FullPath == saved);

@@ -194,7 +194,7 @@ public class PageTests : IDisposable
         TestApp.PickerHolds(input, "letter.pdf");
         var credits = services.GetRequiredService<AuthenticationState>().Credits;
         using var context = TestApp.Components(services);
-        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+        var cut = context.Render(Page(page));
 
         cut.Find("button").Click();
         cut.Find("#lang_Almanca").Change(true);
@@ -223,7 +223,7 @@ public class PageTests : IDisposable
         var errors = new List<string>();
         services.GetRequiredService<ToastService>().OnShow += (type, _, message, _) => { if (type == "error") errors.Add(message); };
         using var context = TestApp.Components(services);
-        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+        var cut = context.Render(Page(page));
         var start = () => cut.FindAll("button").Single(b => b.TextContent == "Dönüştürmeyi Başlat");
 
         cut.Find("button").Click();
@@ -281,7 +281,7 @@ public class PageTests : IDisposable
         var messages = new List<string>();
         services.GetRequiredService<ToastService>().OnShow += (_, _, message, _) => messages.Add(message);
         using var context = TestApp.Components(services);
-        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+        var cut = context.Render(Page(page));
 
         cut.Find("button.btn-primary").Click();
         cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find("#saveLocation").TextContent), Slow);
@@ -305,7 +305,7 @@ public class PageTests : IDisposable
         var authState = services.GetRequiredService<AuthenticationState>();
         var credits = authState.Credits;
         using var context = TestApp.Components(services);
-        var cut = context.Render(builder => { builder.OpenComponent(0, page); builder.CloseComponent(); });
+        var cut = context.Render(Page(page));
 
         cut.Find("button.btn-primary").Click();
         cut.WaitForAssertion(() => Assert.NotEmpty(cut.Find("#saveLocation").TextContent), Slow);
@@ -345,6 +345,9 @@ public class PageTests : IDisposable
         cut.WaitForAssertion(() => Assert.DoesNotContain(name, cut.Markup));
         context.JSInterop.VerifyInvoke("reinitDataTable");
     }
+
+    /// <summary>The converter page of this type, to render on its own.</summary>
+    static RenderFragment Page(Type page) => builder => { builder.OpenComponent(0, page); builder.CloseComponent(); };
 
     static List<string> Toasts(IServiceProvider services)
     {

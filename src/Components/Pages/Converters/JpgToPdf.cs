@@ -39,9 +39,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
         /// One entry per picked file. It holds the path and the per-file state (Progress,
         /// Completed, HasError) that the progress column renders.
         /// </summary>
-        private List<SelectedFile> filePaths = new List<SelectedFile>();
+        private List<SelectedFile> selectedFiles = new List<SelectedFile>();
         private string? fileExtension;
-        private string? outputFilePath;
+        private string? outputDirectory;
         private bool isProcessing = false;
 
         string ocrResult;
@@ -117,7 +117,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             // The summary, directory, language and start controls render only once at least one
             // file is picked.
-            if (filePaths != null && filePaths.Count > 0)
+            if (selectedFiles != null && selectedFiles.Count > 0)
             {
                 // selection summary
                 builder.OpenElement(13, "div");
@@ -131,7 +131,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.AddContent(20, " ");
                 builder.OpenElement(21, "span");
                 builder.AddAttribute(22, "id", "filePath");
-                builder.AddContent(23, filePaths.Count);
+                builder.AddContent(23, selectedFiles.Count);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(25, "p");
@@ -158,7 +158,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.AddAttribute(42, "class", "text-primary fw-semibold");
                 // This may be null on the first render, because OnInitializedAsync fills it without
                 // the first render waiting for it.
-                builder.AddContent(43, outputFilePath);
+                builder.AddContent(43, outputDirectory);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.CloseElement();
@@ -229,11 +229,11 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             builder.CloseElement();
 
-            if (filePaths != null)
+            if (selectedFiles != null)
             {
                 builder.OpenElement(78, "div");
                 builder.AddAttribute(79, "class", "row mt-5");
-                foreach (SelectedFile filePath in filePaths)
+                foreach (SelectedFile selectedFile in selectedFiles)
                 {
                     builder.OpenElement(80, "div");
                     builder.AddAttribute(81, "class", "col-12 py-2");
@@ -244,14 +244,14 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.OpenElement(84, "div");
                     builder.AddAttribute(85, "class", "col-6");
                     builder.OpenElement(86, "p");
-                    builder.AddContent(87, Path.GetFileName(filePath.FilePath));
+                    builder.AddContent(87, Path.GetFileName(selectedFile.FilePath));
                     // The remove icon is hidden while a run is in progress, so the list is not
                     // changed during the foreach in StartProcess.
                     if (!isProcessing)
                     {
                         builder.OpenElement(88, "i");
                         builder.AddAttribute(89, "class", "bi bi-x-circle text-danger cursor-pointer mx-2");
-                        builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(filePath)));
+                        builder.AddAttribute(90, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(selectedFile)));
                         builder.CloseElement();
                     }
                     builder.CloseElement();
@@ -269,17 +269,17 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.AddAttribute(100, "aria-valuemax", "100");
                     // Order matters: Completed wins over HasError, and both win over Progress.
                     // Progress 0 means "In queue", and any value from 1 up draws a bar.
-                    if (filePath.Completed)
+                    if (selectedFile.Completed)
                     {
                         builder.AddMarkupContent(101, "<div class=\"progress-bar bg-success text-black\" style=\"width: 100%\"><i class=\"bi bi-check text-info\"></i></div>");
                     }
-                    else if (filePath.HasError)
+                    else if (selectedFile.HasError)
                     {
                         builder.AddMarkupContent(102, "<div class=\"progress-bar bg-danger text-black\" style=\"width: 100%\" )\">OCR Yapılamadı.</div>");
                     }
-                    else if (filePath.Progress >= 1)
+                    else if (selectedFile.Progress >= 1)
                     {
-                        string percent = $"{filePath.Progress}%";
+                        string percent = $"{selectedFile.Progress}%";
                         builder.OpenElement(103, "div");
                         builder.AddAttribute(104, "class", "progress-bar bg-danger text-black");
                         builder.AddAttribute(105, "style", "width: " + percent);
@@ -344,17 +344,17 @@ namespace MAUI.Blazor.Components.Pages.Converters
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
-            outputFilePath = await storageService.GetOrSetDefaulDirectory();
+            outputDirectory = await storageService.GetOrSetDefaulDirectory();
             base.OnInitialized();
         }
 
         private async Task RemoveFile(SelectedFile file)
         {
             // Matches by path, so with two entries for the same path, the first one is removed.
-            var existingFile = filePaths.FirstOrDefault(i => i.FilePath == file.FilePath);
+            var existingFile = selectedFiles.FirstOrDefault(i => i.FilePath == file.FilePath);
             if (existingFile != null)
             {
-                filePaths.Remove(existingFile);
+                selectedFiles.Remove(existingFile);
             }
         }
 
@@ -362,7 +362,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
         {
             // A new pick replaces the previous list. If the picker is cancelled, the list is left
             // empty.
-            filePaths.Clear();
+            selectedFiles.Clear();
 
             var options = new PickOptions()
             {
@@ -375,7 +375,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             {
                 foreach (var file in result)
                 {
-                    filePaths.Add(
+                    selectedFiles.Add(
                         new SelectedFile()
                         {
                             FilePath = file.FullPath,
@@ -388,7 +388,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
         private async Task StartProcess()
         {
             // With no files, the method returns before any upload and does not change the UI.
-            if (filePaths == null || filePaths.Count <= 0)
+            if (selectedFiles == null || selectedFiles.Count <= 0)
             {
                 Console.WriteLine("Dosya seçilmedi veya kayıt konumu belirlenmedi.");
                 return;
@@ -407,13 +407,13 @@ namespace MAUI.Blazor.Components.Pages.Converters
             {
                 // Files are processed one after another, in pick order.
                 // A new pick during the run ends it at the next file.
-                foreach (var filePath in filePaths.ToList())
+                foreach (var selectedFile in selectedFiles.ToList())
                 {
-                    if (!filePaths.Contains(filePath)) break;
+                    if (!selectedFiles.Contains(selectedFile)) break;
                     await Task.Delay(1500);
                     // Raising Progress from 0 to 1 switches this row from "In queue" to a progress
                     // bar.
-                    filePath.Progress = 1;
+                    selectedFile.Progress = 1;
                     StateHasChanged();
 
                     // Fires at once and then every 500 ms on a thread-pool thread, adding 1% per
@@ -422,12 +422,12 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     // adding from there.
                     using var progressTimer = new Timer(_ =>
                     {
-                        if (filePath.Progress > 100)
+                        if (selectedFile.Progress > 100)
                             return;
 
-                        filePath.Progress += 1;
-                        if (filePath.Progress > 100)
-                            filePath.Progress = 100;
+                        selectedFile.Progress += 1;
+                        if (selectedFile.Progress > 100)
+                            selectedFile.Progress = 100;
 
                         // The callback is not on the renderer's thread, so re-rendering has to go
                         // through InvokeAsync.
@@ -439,15 +439,15 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
                     // The file stream stays open until the request and its response handling for
                     // this file are done.
-                    using (var fileStream = File.OpenRead(filePath.FilePath))
+                    using (var fileStream = File.OpenRead(selectedFile.FilePath))
                     using (var content = new MultipartFormDataContent())
                     {
                         var fileContent = new StreamContent(fileStream);
                         fileContent.Headers.ContentType = new MediaTypeHeaderValue("multipart/form-data");
-                        content.Add(fileContent, "File", Path.GetFileName(filePath.FilePath));
+                        content.Add(fileContent, "File", Path.GetFileName(selectedFile.FilePath));
                         // Sends only the last segment of the output directory path, not a file
                         // name built from the image.
-                        content.Add(new StringContent(Path.GetFileName(outputFilePath)), "OutputFileName");
+                        content.Add(new StringContent(Path.GetFileName(outputDirectory)), "OutputFileName");
                         // The combined codes, e.g. "tur+eng+enm".
                         content.Add(new StringContent(GetCombinedLanguages()), "Language");
 
@@ -455,10 +455,10 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
                         if (resultMessage.IsSuccessStatusCode)
                         {
-                            filePath.Progress = 50;
+                            selectedFile.Progress = 50;
                             StateHasChanged();
 
-                            ocrResult = $"Dönüşüm başarılı! PDF kaydedildi: {outputFilePath}";
+                            ocrResult = $"Dönüşüm başarılı! PDF kaydedildi: {outputDirectory}";
 
                             var responseString = await resultMessage.Content.ReadAsStringAsync();
                             var ocrResponse = Newtonsoft.Json.JsonConvert.DeserializeObject<OcrResult>(responseString);
@@ -475,14 +475,14 @@ namespace MAUI.Blazor.Components.Pages.Converters
                             var downloadResult = await ocrService.DownloadWithToken(token);
                             if (downloadResult.IsSuccessStatusCode)
                             {
-                                filePath.Progress = 75;
+                                selectedFile.Progress = 75;
                                 StateHasChanged();
 
                                 var pdfBytes = await downloadResult.Content.ReadAsByteArrayAsync();
 
                                 // Clears the read-only attribute on the target directory, if set,
                                 // before writing into it.
-                                var directoryInfo = new DirectoryInfo(outputFilePath);
+                                var directoryInfo = new DirectoryInfo(outputDirectory);
 
                                 // Read Only özelliği var mı kontrol et ve kaldır
                                 if ((directoryInfo.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
@@ -494,25 +494,25 @@ namespace MAUI.Blazor.Components.Pages.Converters
                                 // run on the same image within the same minute overwrites that
                                 // file, because WriteAllBytesAsync replaces existing files.
                                 string dt = DateTime.Now.ToString("dd.MM.yyyy-HH.mm");
-                                string fileNameOnly = Path.GetFileNameWithoutExtension(filePath.FilePath);
+                                string fileNameOnly = Path.GetFileNameWithoutExtension(selectedFile.FilePath);
                                 string newFileName = fileNameOnly + "-" + dt + ".ocr.pdf";
-                                string savePath = Path.Combine(outputFilePath, newFileName);
+                                string savePath = Path.Combine(outputDirectory, newFileName);
                                 await File.WriteAllBytesAsync(savePath, pdfBytes);
-                                ocrResult = $"PDF başarıyla kaydedildi: {outputFilePath}";
+                                ocrResult = $"PDF başarıyla kaydedildi: {outputDirectory}";
                                 // Logged under the saved name minus ".pdf", e.g.
                                 // "photo-05.03.2024-14.07.ocr", together with the full path and
                                 // the recognised text.
                                 sqliteHelper.AddOcrToSql(Path.GetFileNameWithoutExtension(newFileName), savePath, ocrText);
-                                filePath.Progress = 100;
-                                filePath.Completed = true;
+                                selectedFile.Progress = 100;
+                                selectedFile.Completed = true;
                                 StateHasChanged();
                             }
                             else
                             {
                                 // No re-render here. The red bar appears with the next render,
                                 // such as a timer tick.
-                                filePath.HasError = true;
-                                filePath.ErrorMsg = "İndirilemedi.";
+                                selectedFile.HasError = true;
+                                selectedFile.ErrorMsg = "İndirilemedi.";
                             }
                         }
                         else
@@ -520,7 +520,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                             // A rejected upload marks the row failed and shows the service's reason.
                             var errorContent = await resultMessage.Content.ReadAsStringAsync();
                             ocrResult = $"Hata oluştu: {errorContent}";
-                            filePath.HasError = true;
+                            selectedFile.HasError = true;
                             toastService.ShowToast("error", "Error".Translate(), Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResultModel<OcrResult>>(errorContent)?.ErrorMessage ?? resultMessage.ReasonPhrase, 5000);
                         }
 
@@ -529,7 +529,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 }
 
                 // Shown once, after every file has been attempted, when each file was saved.
-                if (filePaths.All(f => f.Completed))
+                if (selectedFiles.All(f => f.Completed))
                     toastService.ShowToast("success", "OcrFeedbackTitle".Translate(), "OcrFeedbackWithoutName".Translate(), 5000);
             }
             catch (Exception ex)

@@ -37,7 +37,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
         #endregion
 
-        List<SelectedFile> filePaths = new List<SelectedFile>();
+        List<SelectedFile> selectedFiles = new List<SelectedFile>();
         List<OcrOperation> ocrOperations = [];
         /// <summary>
         /// Two languages are preselected, so the two-language limit is already reached on first
@@ -78,7 +78,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             { "Ukrayna", "ukr" }
         };
 
-        private string outputFilePath;
+        private string outputDirectory;
 
         private bool isProcessing;
         private string languageSelectionError;
@@ -104,7 +104,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             // The options, language picker and Start button appear only once at least one file is
             // selected.
-            if (filePaths != null && filePaths.Count > 0)
+            if (selectedFiles != null && selectedFiles.Count > 0)
             {
                 builder.OpenElement(13, "div");
                 builder.AddAttribute(14, "class", "alert alert-secondary");
@@ -117,7 +117,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.AddContent(20, " ");
                 builder.OpenElement(21, "span");
                 builder.AddAttribute(22, "id", "filePath");
-                builder.AddContent(23, filePaths.Count);
+                builder.AddContent(23, selectedFiles.Count);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.AddMarkupContent(24, "\r\n                    ");
@@ -144,7 +144,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.OpenElement(40, "span");
                 builder.AddAttribute(41, "id", "saveLocation");
                 builder.AddAttribute(42, "class", "text-primary fw-semibold");
-                builder.AddContent(43, outputFilePath);
+                builder.AddContent(43, outputDirectory);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.CloseElement();
@@ -217,11 +217,11 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.CloseElement();
             }
 
-            if (filePaths != null)
+            if (selectedFiles != null)
             {
                 builder.OpenElement(83, "div");
                 builder.AddAttribute(84, "class", "row mt-5");
-                foreach (var filePath in filePaths)
+                foreach (var selectedFile in selectedFiles)
                 {
                     builder.OpenElement(85, "div");
                     builder.AddAttribute(86, "class", "col-12 py-2");
@@ -230,13 +230,13 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.OpenElement(89, "div");
                     builder.AddAttribute(90, "class", "col-6");
                     builder.OpenElement(91, "p");
-                    builder.AddContent(92, Path.GetFileName(filePath.FilePath));
+                    builder.AddContent(92, Path.GetFileName(selectedFile.FilePath));
                     // Files can be removed only before processing starts.
                     if (!isProcessing)
                     {
                         builder.OpenElement(93, "i");
                         builder.AddAttribute(94, "class", "bi bi-x-circle text-danger cursor-pointer mx-2");
-                        builder.AddAttribute(95, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(filePath)));
+                        builder.AddAttribute(95, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(selectedFile)));
                         builder.CloseElement();
                     }
                     builder.CloseElement();
@@ -253,7 +253,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.AddAttribute(105, "aria-valuemax", "100");
                     // A file shows as completed only after its notification arrives. Until then,
                     // the bar displays its current status text.
-                    if (filePath.Completed)
+                    if (selectedFile.Completed)
                     {
                         builder.OpenElement(106, "div");
                         builder.AddAttribute(107, "class", "progress-bar bg-success text-white font-weight-bold");
@@ -266,7 +266,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                         builder.OpenElement(110, "div");
                         builder.AddAttribute(111, "class", "progress-bar bg-warn text-white font-weight-bold");
                         builder.AddAttribute(112, "style", "width: 100%");
-                        builder.AddContent(113, filePath.Status.Translate());
+                        builder.AddContent(113, selectedFile.Status.Translate());
                         builder.CloseElement();
                     }
                     builder.CloseElement();
@@ -436,7 +436,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 // When the id does not parse, docId stays Guid.Empty and the lookup runs with that
                 // value.
                 Guid.TryParse(id, out docId);
-                var file = filePaths.FirstOrDefault(i => i.OperationId == docId);
+                var file = selectedFiles.FirstOrDefault(i => i.OperationId == docId);
                 if (file != null)
                 {
                     file.Completed = true;
@@ -452,7 +452,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             await GetTransactions();
             // The save directory is read from storage, or set to a default if none exists. Its
             // last segment is later sent as OutputFileName.
-            outputFilePath = await storageService.GetOrSetDefaulDirectory();
+            outputDirectory = await storageService.GetOrSetDefaulDirectory();
             StateHasChanged();
             base.OnInitialized();
         }
@@ -486,9 +486,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
         private async Task RemoveFile(SelectedFile file)
         {
             // Matches by path and removes only the first entry with that path.
-            var selectedFile = filePaths.FirstOrDefault(i => i.FilePath == file.FilePath);
+            var selectedFile = selectedFiles.FirstOrDefault(i => i.FilePath == file.FilePath);
             if (selectedFile != null)
-                filePaths.Remove(selectedFile);
+                selectedFiles.Remove(selectedFile);
         }
 
         private async Task SelectFile()
@@ -516,7 +516,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             {
                 foreach (var file in result)
                 {
-                    filePaths.Add(new SelectedFile
+                    selectedFiles.Add(new SelectedFile
                     {
                         FilePath = file.FullPath,
                         Progress = 0,
@@ -528,14 +528,14 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
         private void Reset()
         {
-            filePaths.Clear();
+            selectedFiles.Clear();
             isProcessing = false;
         }
 
         private async Task StartProcess()
         {
             // With no files selected, nothing happens and no message is shown.
-            if (filePaths == null || filePaths.Count <= 0) return;
+            if (selectedFiles == null || selectedFiles.Count <= 0) return;
 
             // This check is needed because unchecking can leave the selection empty.
             if (selectedLanguages.Count <= 0)
@@ -551,9 +551,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             // Files are processed one after another. Each file's conversion and OCR request finish
             // before the next file starts. A Reset or a new pick ends the run at the next file.
-            foreach (var item in filePaths.ToList())
+            foreach (var item in selectedFiles.ToList())
             {
-                if (!filePaths.Contains(item)) break;
+                if (!selectedFiles.Contains(item)) break;
                 // Waits 500 ms before each file, so the status change from the previous file is
                 // rendered before new work begins.
                 await Task.Delay(500);
@@ -599,7 +599,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
                         // Only the last path segment of the output directory is sent. For
                         // "C:\Docs\Out", the value is "Out".
-                        tiffReqContent.Add(new StringContent(Path.GetFileName(outputFilePath)), "OutputFileName");
+                        tiffReqContent.Add(new StringContent(Path.GetFileName(outputDirectory)), "OutputFileName");
                         // Sends the combined language string, for example "tur+eng+enm".
                         tiffReqContent.Add(new StringContent(GetCombinedLanguages()), "Language");
                         // Send the file for processing

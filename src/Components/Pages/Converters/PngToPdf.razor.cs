@@ -35,7 +35,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
         [Inject]
         private FilePickerService filePickerService { get; set; }
 
-        private List<SelectedFile> filePaths = new List<SelectedFile>();
+        private List<SelectedFile> selectedFiles = new List<SelectedFile>();
         private string fileExtension;
         /// <summary>
         /// These defaults must be values from availableLanguages so that their boxes show as
@@ -80,7 +80,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             {"Ukrayna", "ukr"},
         };
 
-        private string? outputFilePath;
+        private string? outputDirectory;
         private bool isProcessing;
         private string ocrResult;
         private string? languageSelectionError;
@@ -105,7 +105,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             // The options and start button appear only when at least one file is picked. The
             // per-file list below also renders when the list is empty, showing just an empty row.
-            if (filePaths != null && filePaths.Count > 0)
+            if (selectedFiles != null && selectedFiles.Count > 0)
             {
                 builder.OpenElement(13, "div");
                 builder.AddAttribute(14, "class", "alert alert-secondary");
@@ -118,7 +118,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.AddContent(20, " ");
                 builder.OpenElement(21, "span");
                 builder.AddAttribute(22, "id", "filePath");
-                builder.AddContent(23, filePaths.Count);
+                builder.AddContent(23, selectedFiles.Count);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.AddMarkupContent(24, "\r\n                    ");
@@ -145,7 +145,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.OpenElement(40, "span");
                 builder.AddAttribute(41, "id", "saveLocation");
                 builder.AddAttribute(42, "class", "text-primary fw-semibold");
-                builder.AddContent(43, outputFilePath);
+                builder.AddContent(43, outputDirectory);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.CloseElement();
@@ -214,11 +214,11 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.CloseElement();
             }
 
-            if (filePaths != null)
+            if (selectedFiles != null)
             {
                 builder.OpenElement(80, "div");
                 builder.AddAttribute(81, "class", "row mt-5");
-                foreach (var filePath in filePaths)
+                foreach (var selectedFile in selectedFiles)
                 {
                     builder.OpenElement(82, "div");
                     builder.AddAttribute(83, "class", "col-12 py-2");
@@ -227,12 +227,12 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.OpenElement(86, "div");
                     builder.AddAttribute(87, "class", "col-6");
                     builder.OpenElement(88, "p");
-                    builder.AddContent(89, Path.GetFileName(filePath.FilePath));
+                    builder.AddContent(89, Path.GetFileName(selectedFile.FilePath));
                     if (!isProcessing)
                     {
                         builder.OpenElement(90, "i");
                         builder.AddAttribute(91, "class", "bi bi-x-circle text-danger cursor-pointer mx-2");
-                        builder.AddAttribute(92, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(filePath)));
+                        builder.AddAttribute(92, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(selectedFile)));
                         builder.CloseElement();
                     }
                     builder.CloseElement();
@@ -249,20 +249,20 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.AddAttribute(102, "aria-valuemax", "100");
                     // Completed takes precedence over HasError, which takes precedence over
                     // partial progress. Rows with Progress 0 and neither flag read "In queue".
-                    if (filePath.Completed)
+                    if (selectedFile.Completed)
                     {
                         builder.AddMarkupContent(103, "<div class=\"progress-bar bg-success text-black\" style=\"width: 100%\"><i class=\"bi bi-check text-info\"></i></div>");
                     }
-                    else if (filePath.HasError)
+                    else if (selectedFile.HasError)
                     {
                         builder.AddMarkupContent(104, "<div class=\"progress-bar bg-danger text-black\" style=\"width: 100%\" )\">OCR Yapılamadı.</div>");
                     }
-                    else if (filePath.Progress >= 1)
+                    else if (selectedFile.Progress >= 1)
                     {
                         builder.OpenElement(105, "div");
                         builder.AddAttribute(106, "class", "progress-bar bg-danger text-black");
-                        builder.AddAttribute(107, "style", "width: " + $"{filePath.Progress}%");
-                        builder.AddContent(108, $"{filePath.Progress}%");
+                        builder.AddAttribute(107, "style", "width: " + $"{selectedFile.Progress}%");
+                        builder.AddContent(108, $"{selectedFile.Progress}%");
                         builder.CloseElement();
                     }
                     else
@@ -292,10 +292,10 @@ namespace MAUI.Blazor.Components.Pages.Converters
         /// </summary>
         private async Task RemoveFile(SelectedFile file)
         {
-            var itemToRemove = filePaths.FirstOrDefault(i => i.FilePath == file.FilePath);
+            var itemToRemove = selectedFiles.FirstOrDefault(i => i.FilePath == file.FilePath);
             if (itemToRemove != null)
             {
-                filePaths.Remove(itemToRemove);
+                selectedFiles.Remove(itemToRemove);
             }
         }
         /// <summary>
@@ -335,13 +335,13 @@ namespace MAUI.Blazor.Components.Pages.Converters
         }
 
         /// <summary>
-        /// The first render can happen before the directory lookup returns, so outputFilePath can
+        /// The first render can happen before the directory lookup returns, so outputDirectory can
         /// still be null then. The renderer awaits this, so it renders again once the value is in,
         /// and a failure reaches it.
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
-            outputFilePath = await storageService.GetOrSetDefaulDirectory();
+            outputDirectory = await storageService.GetOrSetDefaulDirectory();
             base.OnInitialized();
         }
 
@@ -352,7 +352,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
         /// </summary>
         private async Task SelectFile()
         {
-            filePaths.Clear();
+            selectedFiles.Clear();
             var options = new PickOptions
             {
                 PickerTitle = "Bir veya birden fazla dosya seçin",
@@ -364,7 +364,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             {
                 foreach (var file in results)
                 {
-                    filePaths.Add(new SelectedFile
+                    selectedFiles.Add(new SelectedFile
                     {
                         FilePath = file.FullPath,
                         Progress = 0
@@ -379,7 +379,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
         /// </summary>
         private async Task StartProcess()
         {
-            if (filePaths == null || !filePaths.Any())
+            if (selectedFiles == null || !selectedFiles.Any())
             {
                 Console.WriteLine("Dosya seçilmedi veya kayıt konumu belirlenmedi.");
                 return;
@@ -396,14 +396,14 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             try
             {
-                foreach (var filePath in filePaths.ToList())
+                foreach (var selectedFile in selectedFiles.ToList())
                 {
-                    if (!filePaths.Contains(filePath)) break;
+                    if (!selectedFiles.Contains(selectedFile)) break;
                     // Progress stays 0 during this wait, so the row shows "In queue". Setting it
                     // to 1 switches the row to the numeric bar, because the render branch needs
                     // Progress >= 1.
                     await Task.Delay(1500);
-                    filePath.Progress = 1;
+                    selectedFile.Progress = 1;
                     StateHasChanged();
                     // The timer first fires at once, then every 500 ms, adding one point per tick
                     // as a visual estimate while the service works. From 1 it reaches 100 after
@@ -414,12 +414,12 @@ namespace MAUI.Blazor.Components.Pages.Converters
                         // Once Progress is 100 the increment below takes it to 101 and the cap
                         // resets it to 100. It therefore stays at 100 and keeps re-rendering until
                         // the timer is disposed.
-                        if (filePath.Progress <= 100)
+                        if (selectedFile.Progress <= 100)
                         {
-                            filePath.Progress++;
-                            if (filePath.Progress > 100)
+                            selectedFile.Progress++;
+                            if (selectedFile.Progress > 100)
                             {
-                                filePath.Progress = 100;
+                                selectedFile.Progress = 100;
                             }
                             // The callback runs on a thread-pool thread, so re-rendering has to be
                             // marshalled onto the component's dispatcher.
@@ -429,15 +429,15 @@ namespace MAUI.Blazor.Components.Pages.Converters
                             });
                         }
                     }, null, 0, 500);
-                    using var fileStream = File.OpenRead(filePath.FilePath);
+                    using var fileStream = File.OpenRead(selectedFile.FilePath);
                     using var content = new MultipartFormDataContent();
                     var fileContent = new StreamContent(fileStream);
                     fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("multipart/form-data");
 
-                    content.Add(fileContent, "File", Path.GetFileName(filePath.FilePath));
+                    content.Add(fileContent, "File", Path.GetFileName(selectedFile.FilePath));
                     // Path.GetFileName on a directory path returns its last segment, so the
                     // service receives the folder name, not a file name.
-                    content.Add(new StringContent(Path.GetFileName(outputFilePath)), "outputFileName");
+                    content.Add(new StringContent(Path.GetFileName(outputDirectory)), "outputFileName");
                     // Each selected entry may already hold several codes joined by "+". See
                     // GetCombinedLanguages for how they combine.
                     content.Add(new StringContent(GetCombinedLanguages()), "Language");
@@ -447,9 +447,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     {
                         // On success these fixed stages mark the steps: 50 after recognition, 75
                         // after download, 100 after saving and recording.
-                        filePath.Progress = 50;
+                        selectedFile.Progress = 50;
                         StateHasChanged();
-                        ocrResult = $"Dönüşüm başarılı! PDF kaydedildi: {outputFilePath}";
+                        ocrResult = $"Dönüşüm başarılı! PDF kaydedildi: {outputDirectory}";
                         var resultContent = await response.Content.ReadAsStringAsync();
 
                         var data = JsonConvert.DeserializeObject<OcrResult>(resultContent);
@@ -463,12 +463,12 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
                         if (secondResponse.IsSuccessStatusCode)
                         {
-                            filePath.Progress = 75;
+                            selectedFile.Progress = 75;
                             StateHasChanged();
                             var fileBytes = await secondResponse.Content.ReadAsByteArrayAsync();
 
-                            // outputFilePath'in salt okunabilir olmadığından emin olun
-                            var directoryInfo = new DirectoryInfo(outputFilePath);
+                            // outputDirectory'nin salt okunabilir olmadığından emin olun
+                            var directoryInfo = new DirectoryInfo(outputDirectory);
                             // The flag is cleared on the folder itself before writing into it.
                             // Files already in the folder keep their own attributes.
                             if ((directoryInfo.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
@@ -478,7 +478,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
                             // Tarih ve dosya adını oluştur
                             var currentDate = DateTime.Now.ToString("dd.MM.yyyy-HH.mm");
-                            var originalFileName = Path.GetFileNameWithoutExtension(filePath.FilePath);
+                            var originalFileName = Path.GetFileNameWithoutExtension(selectedFile.FilePath);
                             // For "scan.png" this gives "scan-dd.MM.yyyy-HH.mm.ocr.pdf" with the
                             // current local time filled in. The stamp has minute resolution, so
                             // the same source converted twice within a minute maps to the same
@@ -486,28 +486,28 @@ namespace MAUI.Blazor.Components.Pages.Converters
                             var newFileName = $"{originalFileName}-{currentDate}.ocr.pdf";
 
                             // Dosyayı kaydet
-                            var fullFilePath = Path.Combine(outputFilePath, newFileName);
+                            var fullFilePath = Path.Combine(outputDirectory, newFileName);
                             await File.WriteAllBytesAsync(fullFilePath, fileBytes);
 
-                            ocrResult = $"PDF başarıyla kaydedildi: {outputFilePath}";
+                            ocrResult = $"PDF başarıyla kaydedildi: {outputDirectory}";
 
                             // GetFileNameWithoutExtension strips only the last extension. The
                             // stored name therefore keeps ".ocr", e.g. "scan-…-HH.mm.ocr".
                             sqliteHelper.AddOcrToSql(Path.GetFileNameWithoutExtension(newFileName), fullFilePath, ocrText);
-                            filePath.Progress = 100;
-                            filePath.Completed = true;
+                            selectedFile.Progress = 100;
+                            selectedFile.Completed = true;
                             StateHasChanged();
                         }
                         else
                         {
-                            filePath.HasError = true;
+                            selectedFile.HasError = true;
                         }
                     }
                     else
                     {
                         var error = await response.Content.ReadAsStringAsync();
                         ocrResult = $"Hata oluştu: {error}";
-                        filePath.HasError = true;
+                        selectedFile.HasError = true;
                         toastService.ShowToast("error", TranslationExtensions.Translate("Error"), JsonConvert.DeserializeObject<ApiResultModel<OcrResult>>(error)?.ErrorMessage ?? response.ReasonPhrase, 5000);
                     }
                     // Each file gets its own timer, which is stopped after that file's requests and
@@ -516,7 +516,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 }
 
                 // The toast appears after the loop finishes, when each file was saved.
-                if (filePaths.All(f => f.Completed))
+                if (selectedFiles.All(f => f.Completed))
                     toastService.ShowToast("success", TranslationExtensions.Translate("OcrFeedbackTitle"), TranslationExtensions.Translate("OcrFeedbackWithoutName"), 5000);
             }
             catch (Exception ex)

@@ -24,10 +24,10 @@ namespace MAUI.Blazor.Components.Pages.Converters
     [Route("/tiff-to-pdf")]
     public class TiffToPdf : ComponentBase, IDisposable
     {
-        List<SelectedFile> filePaths = new List<SelectedFile>();
+        List<SelectedFile> selectedFiles = new List<SelectedFile>();
         List<OcrOperation> ocrOperations = new List<OcrOperation>();
 
-        private string outputFilePath;
+        private string outputDirectory;
         /// <summary>
         /// The default already holds two entries, which is the cap enforced in
         /// OnLanguageSelectionChanged. The user must uncheck one of these before checking any other
@@ -108,7 +108,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
 
             // The info block, language picker and action buttons appear only when at least one
             // file is selected.
-            if (filePaths != null && filePaths.Count > 0)
+            if (selectedFiles != null && selectedFiles.Count > 0)
             {
                 builder.OpenElement(13, "div");
                 builder.AddAttribute(14, "class", "alert alert-secondary");
@@ -121,7 +121,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.AddContent(20, " ");
                 builder.OpenElement(21, "span");
                 builder.AddAttribute(22, "id", "filePath");
-                builder.AddContent(23, filePaths.Count);
+                builder.AddContent(23, selectedFiles.Count);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.OpenElement(25, "p");
@@ -145,7 +145,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.OpenElement(40, "span");
                 builder.AddAttribute(41, "id", "saveLocation");
                 builder.AddAttribute(42, "class", "text-primary fw-semibold");
-                builder.AddContent(43, outputFilePath);
+                builder.AddContent(43, outputDirectory);
                 builder.CloseElement();
                 builder.CloseElement();
                 builder.CloseElement();
@@ -222,11 +222,11 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 builder.CloseElement();
             }
 
-            if (filePaths != null)
+            if (selectedFiles != null)
             {
                 builder.OpenElement(84, "div");
                 builder.AddAttribute(85, "class", "row mt-5");
-                foreach (var filePath in filePaths)
+                foreach (var selectedFile in selectedFiles)
                 {
                     builder.OpenElement(86, "div");
                     builder.AddAttribute(87, "class", "col-12 py-2");
@@ -236,13 +236,13 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.OpenElement(90, "div");
                     builder.AddAttribute(91, "class", "col-6");
                     builder.OpenElement(92, "p");
-                    builder.AddContent(93, Path.GetFileName(filePath.FilePath));
+                    builder.AddContent(93, Path.GetFileName(selectedFile.FilePath));
                     // Files cannot be removed once uploads have begun.
                     if (!isProcessing)
                     {
                         builder.OpenElement(94, "i");
                         builder.AddAttribute(95, "class", "bi bi-x-circle text-danger cursor-pointer mx-2");
-                        builder.AddAttribute(96, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(filePath)));
+                        builder.AddAttribute(96, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => RemoveFile(selectedFile)));
                         builder.CloseElement();
                     }
                     builder.CloseElement();
@@ -259,7 +259,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     builder.AddAttribute(106, "aria-valuemax", "100");
                     // Completed is set only by the OcrCompleted handler, and it replaces the
                     // status text with the finished label.
-                    if (filePath.Completed)
+                    if (selectedFile.Completed)
                     {
                         builder.OpenElement(107, "div");
                         builder.AddAttribute(108, "class", "progress-bar bg-success text-white font-weight-bold");
@@ -272,7 +272,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                         builder.OpenElement(111, "div");
                         builder.AddAttribute(112, "class", "progress-bar bg-warn text-white font-weight-bold");
                         builder.AddAttribute(113, "style", "width: 100%");
-                        builder.AddContent(114, Translate(filePath.Status));
+                        builder.AddContent(114, Translate(selectedFile.Status));
                         builder.CloseElement();
                     }
                     builder.CloseElement();
@@ -426,7 +426,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 // If the id does not parse, no exception is raised. The lookup below then simply
                 // matches whatever carries the resulting default Guid.
                 _ = Guid.TryParse(id, out Guid guid);
-                var file = filePaths.FirstOrDefault(i => i.OperationId == guid);
+                var file = selectedFiles.FirstOrDefault(i => i.OperationId == guid);
                 if (file != null) file.Completed = true;
                 await GetTransactions();
             };
@@ -434,7 +434,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
             // The pending jobs are loaded before the save directory, and the page re-renders once
             // both are in place.
             await GetTransactions();
-            outputFilePath = await storageService.GetOrSetDefaulDirectory();
+            outputDirectory = await storageService.GetOrSetDefaulDirectory();
             StateHasChanged();
             base.OnInitialized();
         }
@@ -476,9 +476,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
         {
             // Files are matched by path, not by reference. If the same path was picked twice, only
             // the first entry is removed.
-            var item = filePaths.FirstOrDefault(i => i.FilePath == file.FilePath);
+            var item = selectedFiles.FirstOrDefault(i => i.FilePath == file.FilePath);
             if (item != null)
-                filePaths.Remove(item);
+                selectedFiles.Remove(item);
         }
 
         private async Task SelectFile()
@@ -512,14 +512,14 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 {
                     // "In queue" is a translation key. The progress bar passes Status through
                     // Translate when rendering.
-                    filePaths.Add(new SelectedFile { FilePath = file.FullPath, Progress = 0, Status = "In queue" });
+                    selectedFiles.Add(new SelectedFile { FilePath = file.FullPath, Progress = 0, Status = "In queue" });
                 }
             }
         }
 
         private void Reset()
         {
-            filePaths.Clear();
+            selectedFiles.Clear();
             isProcessing = false;
         }
 
@@ -527,7 +527,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
         {
             // The language check runs only when files exist, and no upload starts with an empty
             // language list.
-            if (filePaths != null && filePaths.Count > 0)
+            if (selectedFiles != null && selectedFiles.Count > 0)
             {
                 if (selectedLanguages.Count <= 0)
                 {
@@ -540,9 +540,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
                 isProcessing = true;
                 // Files are uploaded one at a time. Each request is awaited before the next file
                 // is opened. A Reset or a new pick ends the run at the next file.
-                foreach (var item in filePaths.ToList())
+                foreach (var item in selectedFiles.ToList())
                 {
-                    if (!filePaths.Contains(item)) break;
+                    if (!selectedFiles.Contains(item)) break;
                     // The "using var" declarations dispose the stream and form content at the end
                     // of each iteration, after the response has been awaited.
                     using var fileStream = File.OpenRead(item.FilePath);
@@ -551,7 +551,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                     fileContent.Headers.ContentType = new MediaTypeHeaderValue("multipart/form-data");
                     content.Add(fileContent, name: "File", fileName: Path.GetFileName(item.FilePath));
                     // Only the last path segment of the save directory is sent as OutputFileName.
-                    content.Add(new StringContent(Path.GetFileName(outputFilePath)), "OutputFileName");
+                    content.Add(new StringContent(Path.GetFileName(outputDirectory)), "OutputFileName");
                     // The language field carries the same "+"-joined string that
                     // GetCombinedLanguages builds.
                     content.Add(new StringContent(GetCombinedLanguages()), "Language");

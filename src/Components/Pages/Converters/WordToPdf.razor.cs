@@ -32,11 +32,11 @@ public partial class WordToPdf : IDisposable
     [Inject] FolderPickerService folderPickerService { get; set; }
     [Inject] FilePickerService filePickerService { get; set; }
 
-    List<SelectedFile> filePaths = new();
+    List<SelectedFile> selectedFiles = new();
 
     List<OcrOperation> ocrOperations = new();
     
-    private string outputFilePath = string.Empty;
+    private string outputDirectory = string.Empty;
 
     // Languages selected for OCR by default
     private List<string> selectedLanguages = new() { "tur", "eng+enm" };
@@ -147,7 +147,7 @@ public partial class WordToPdf : IDisposable
             // OperationId was never set, if OperationId defaults to the empty Guid.
             Guid guid = Guid.Empty;
             Guid.TryParse(id, out guid);
-            var createdFile = filePaths.FirstOrDefault(i => i.OperationId == guid);
+            var createdFile = selectedFiles.FirstOrDefault(i => i.OperationId == guid);
             if (createdFile is not null)
             {
                 createdFile.Completed = true;
@@ -160,7 +160,7 @@ public partial class WordToPdf : IDisposable
         signalRService.OcrCompleted += onOcrCompleted;
         await GetTransactions();
 
-        this.outputFilePath = await storageService.GetOrSetDefaulDirectory();
+        this.outputDirectory = await storageService.GetOrSetDefaulDirectory();
 
         StateHasChanged();
         base.OnInitialized();
@@ -193,9 +193,9 @@ public partial class WordToPdf : IDisposable
 
     private async Task RemoveFile(SelectedFile file)
     {
-        var dummy = filePaths.FirstOrDefault(i => i.FilePath == file.FilePath);
+        var dummy = selectedFiles.FirstOrDefault(i => i.FilePath == file.FilePath);
         if (dummy != null)
-            filePaths.Remove(dummy);
+            selectedFiles.Remove(dummy);
     }
 
     private async Task SelectFile()
@@ -228,20 +228,20 @@ public partial class WordToPdf : IDisposable
         {
             foreach (var result in results)
             {
-                filePaths.Add(new() { FilePath = result.FullPath, Progress = 0, Status = "In queue" });
+                selectedFiles.Add(new() { FilePath = result.FullPath, Progress = 0, Status = "In queue" });
             }
         }
     }
 
     private void Reset()
     {
-        filePaths.Clear();
+        selectedFiles.Clear();
         isProcessing = false;
     }
 
     private async Task StartProcess()
     {
-        if (filePaths != null && filePaths.Count > 0)
+        if (selectedFiles != null && selectedFiles.Count > 0)
         {
             if (selectedLanguages.Count <= 0)
             {
@@ -252,9 +252,9 @@ public partial class WordToPdf : IDisposable
 
             isProcessing = true;
             // A Reset or a new pick ends the run at the next file.
-            foreach (var item in filePaths.ToList())
+            foreach (var item in selectedFiles.ToList())
             {
-                if (!filePaths.Contains(item)) break;
+                if (!selectedFiles.Contains(item)) break;
                 // The fixed half-second wait before each file only delays the start of that file's
                 // processing.
                 await Task.Delay(500);
@@ -302,7 +302,7 @@ public partial class WordToPdf : IDisposable
 
                     tiffReqContent.Add(tiffStreamContent, "File", Path.ChangeExtension(Path.GetFileName(item.FilePath), "tiff"));
                     // Only the last segment of the save directory is sent as the output name.
-                    tiffReqContent.Add(new StringContent(Path.GetFileName(outputFilePath)), "OutputFileName");
+                    tiffReqContent.Add(new StringContent(Path.GetFileName(outputDirectory)), "OutputFileName");
                     var combinedLanguages = GetCombinedLanguages();
 
                     tiffReqContent.Add(new StringContent(combinedLanguages), "Language");

@@ -432,10 +432,9 @@ namespace MAUI.Blazor.Components.Pages.Converters
             // StartProcess.
             onOcrCompleted = async (id) =>
             {
-                Guid docId = Guid.Empty;
-                // When the id does not parse, docId stays Guid.Empty and the lookup runs with that
+                // When the id does not parse, docId is Guid.Empty and the lookup runs with that
                 // value.
-                Guid.TryParse(id, out docId);
+                Guid.TryParse(id, out var docId);
                 var file = selectedFiles.FirstOrDefault(i => i.OperationId == docId);
                 if (file != null)
                 {
@@ -604,12 +603,11 @@ namespace MAUI.Blazor.Components.Pages.Converters
                         tiffReqContent.Add(new StringContent(GetCombinedLanguages()), "Language");
                         // Send the file for processing
                         var longOcrResponse = await ocrService.GetTiffOcrResultAsync(tiffReqContent);
-                        var longOcrResult = await longOcrResponse.Content.ReadAsStringAsync();
+                        var longOcrResponseString = await longOcrResponse.Content.ReadAsStringAsync();
 
                         if (longOcrResponse.IsSuccessStatusCode)
                         {
-                            // The response body is read a second time here for deserialization.
-                            var ocrResult = JsonConvert.DeserializeObject<LongOcrResult>(await longOcrResponse.Content.ReadAsStringAsync());
+                            var ocrResult = JsonConvert.DeserializeObject<LongOcrResult>(longOcrResponseString);
                             if (ocrResult != null)
                             {
                                 // Shows the first eight characters of the operation id. The
@@ -629,7 +627,7 @@ namespace MAUI.Blazor.Components.Pages.Converters
                         {
                             // A refused request fails this file and shows the service's reason.
                             item.Status = "Failed";
-                            toastService.ShowToast("error", "Error".Translate(), JsonConvert.DeserializeObject<ApiResultModel<LongOcrResult>>(longOcrResult)?.ErrorMessage ?? longOcrResponse.ReasonPhrase, 5000);
+                            toastService.ShowToast("error", "Error".Translate(), JsonConvert.DeserializeObject<ApiResultModel<LongOcrResult>>(longOcrResponseString)?.ErrorMessage ?? longOcrResponse.ReasonPhrase, 5000);
                             StateHasChanged();
                         }
                     }

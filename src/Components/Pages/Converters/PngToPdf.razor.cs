@@ -459,13 +459,13 @@ namespace MAUI.Blazor.Components.Pages.Converters
                         // The balance is stored as soon as the first call succeeds, before the
                         // download. A failed download still leaves the new balance in place.
                         await authState.SetBalance(data.BalanceLeft);
-                        var secondResponse = await ocrService.DownloadWithToken(token);
+                        var downloadResponse = await ocrService.DownloadWithToken(token);
 
-                        if (secondResponse.IsSuccessStatusCode)
+                        if (downloadResponse.IsSuccessStatusCode)
                         {
                             selectedFile.Progress = 75;
                             StateHasChanged();
-                            var fileBytes = await secondResponse.Content.ReadAsByteArrayAsync();
+                            var fileBytes = await downloadResponse.Content.ReadAsByteArrayAsync();
 
                             // outputDirectory'nin salt okunabilir olmadığından emin olun
                             var directoryInfo = new DirectoryInfo(outputDirectory);

@@ -106,8 +106,7 @@ public partial class WordToPdf : IDisposable
     {
         // Codes are joined with '+', so the default selection becomes "tur+eng+enm", three models
         // from two choices, because some entries already carry a '+'.
-        var combined = string.Join("+", selectedLanguages);
-        return combined;
+        return string.Join("+", selectedLanguages);
     }
 
     public string FormatBytes(long bytes)
@@ -143,10 +142,9 @@ public partial class WordToPdf : IDisposable
         // The handler is attached on every initialization of the page and detached in Dispose.
         onOcrCompleted = async (string id) =>
         {
-            // If the id does not parse, guid stays Guid.Empty and only matches a file whose
+            // If the id does not parse, guid is Guid.Empty and only matches a file whose
             // OperationId was never set, if OperationId defaults to the empty Guid.
-            Guid guid = Guid.Empty;
-            Guid.TryParse(id, out guid);
+            Guid.TryParse(id, out var guid);
             var createdFile = selectedFiles.FirstOrDefault(i => i.OperationId == guid);
             if (createdFile is not null)
             {
@@ -193,9 +191,9 @@ public partial class WordToPdf : IDisposable
 
     private async Task RemoveFile(SelectedFile file)
     {
-        var dummy = selectedFiles.FirstOrDefault(i => i.FilePath == file.FilePath);
-        if (dummy != null)
-            selectedFiles.Remove(dummy);
+        var selectedFile = selectedFiles.FirstOrDefault(i => i.FilePath == file.FilePath);
+        if (selectedFile != null)
+            selectedFiles.Remove(selectedFile);
     }
 
     private async Task SelectFile()
@@ -303,17 +301,15 @@ public partial class WordToPdf : IDisposable
                     tiffReqContent.Add(tiffStreamContent, "File", Path.ChangeExtension(Path.GetFileName(item.FilePath), "tiff"));
                     // Only the last segment of the save directory is sent as the output name.
                     tiffReqContent.Add(new StringContent(Path.GetFileName(outputDirectory)), "OutputFileName");
-                    var combinedLanguages = GetCombinedLanguages();
-
-                    tiffReqContent.Add(new StringContent(combinedLanguages), "Language");
+                    tiffReqContent.Add(new StringContent(GetCombinedLanguages()), "Language");
 
                     var tiffRes = await ocrService.GetTiffOcrResultAsync(tiffReqContent);
 
 
                     if (tiffRes.IsSuccessStatusCode)
                     {
-                        var content_ = await tiffRes.Content.ReadAsStringAsync();
-                        var result = JsonConvert.DeserializeObject<LongOcrResult>(content_);
+                        var responseString = await tiffRes.Content.ReadAsStringAsync();
+                        var result = JsonConvert.DeserializeObject<LongOcrResult>(responseString);
                         if (result != null)
                         {
                             // The first 8 characters of the Guid's string form are its first hex

@@ -4,21 +4,21 @@ using Microsoft.Data.Sqlite;
 
 namespace MAUI.Blazor.Data;
 /// <summary>
-/// Opens a new connection to the file at DB_PATH for each call. Expects an OcrTexts table with id,
+/// Opens a new connection to the file at _dbPath for each call. Expects an OcrTexts table with id,
 /// fileName, fullPath and content columns.
 /// </summary>
 public class SqliteHelper
 {
-    private readonly string DB_PATH;
+    private readonly string _dbPath;
 
-    public SqliteHelper(string dB_PATH)
+    public SqliteHelper(string dbPath)
     {
-        DB_PATH = dB_PATH;
+        _dbPath = dbPath;
     }
 
     public void AddOcrToSql(string fileName, string fullPath, string content)
     {
-        using (var connection = new SqliteConnection("Data Source=" + DB_PATH))
+        using (var connection = new SqliteConnection("Data Source=" + _dbPath))
         {
             connection.Open();
 
@@ -39,7 +39,7 @@ public class SqliteHelper
 
     public async Task<List<OcrRecord>> GetAllOcrsFromSql()
     {
-        var source = "Data Source=" + DB_PATH;
+        var source = "Data Source=" + _dbPath;
         using var connection = new SqliteConnection(source);
 
         await connection.OpenAsync();
@@ -83,7 +83,7 @@ public class SqliteHelper
             (input1, input2) = (input2, input1);
         }
 
-        var source = "Data Source=" + DB_PATH;
+        var source = "Data Source=" + _dbPath;
         using var connection = new SqliteConnection(source);
 
         connection.Open();
@@ -135,7 +135,7 @@ public class SqliteHelper
     /// </summary>
     public async Task RemoveOcrById(string id)
     {
-        using var connection = new SqliteConnection("Data Source=" + DB_PATH);
+        using var connection = new SqliteConnection("Data Source=" + _dbPath);
         connection.Open();
 
         var sql = @"

@@ -111,9 +111,7 @@ namespace MAUI.Blazor.Contexts
                 var handler = new JwtSecurityTokenHandler();
                 var jwt = handler.ReadJwtToken(jwtToken);
 
-                // Both sides test the same claim type, so the name comes only from that claim.
-                var userNameClaim = jwt.Claims.FirstOrDefault(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name"
-                                                                    || claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name");
+                var userNameClaim = jwt.Claims.FirstOrDefault(claim => claim.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name");
 
                 if (userNameClaim == null)
                 {

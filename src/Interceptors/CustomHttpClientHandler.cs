@@ -43,7 +43,7 @@ public class CustomHttpClientHandler : DelegatingHandler
 
         // If the refresh failed, jwt is empty and the request is sent without an Authorization
         // header.
-        if (!string.IsNullOrEmpty(jwt) && !string.IsNullOrWhiteSpace(jwt) && !isRefreshTokenEndpoint)
+        if (!string.IsNullOrWhiteSpace(jwt) && !isRefreshTokenEndpoint)
         {
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
         }

@@ -395,10 +395,9 @@ public class MainLayout : LayoutComponentBase
             var version = Assembly.GetExecutingAssembly().GetName().Version!;
             userVersion = $"{version.Major}.{version.Minor}.{version.Build}";
 
-            var result  = await updateService.HasUpdate();
             // On a throw the catch keeps the previous UpdateResponse, so a failed check lets the
             // app through as if no update were needed.
-            UpdateResponse = result!;
+            UpdateResponse = await updateService.HasUpdate();
         }
         catch (Exception) { }
         finally { StateHasChanged(); }

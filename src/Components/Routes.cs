@@ -35,8 +35,9 @@ namespace MAUI.Blazor.Components
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
             __Blazor.MAUI.Blazor.Components.Routes.TypeInference.CreateCascadingValue_0<bool>(__builder, 0, 1, "IsConnected", 2, isConnected, 3, new RenderFragment((__builder2) => {
-                // Pages read this value by the name "IsApiUP", so a renamed receiver gets nothing.
-                __Blazor.MAUI.Blazor.Components.Routes.TypeInference.CreateCascadingValue_1<bool>(__builder2, 4, 5, "IsApiUP", 6, isApiUp, 7, new RenderFragment((__builder3) => {
+                // MainLayout receives this value by the name "IsApiUp", so a renamed receiver gets
+                // nothing.
+                __Blazor.MAUI.Blazor.Components.Routes.TypeInference.CreateCascadingValue_1<bool>(__builder2, 4, 5, "IsApiUp", 6, isApiUp, 7, new RenderFragment((__builder3) => {
                     __Blazor.MAUI.Blazor.Components.Routes.TypeInference.CreateCascadingValue_2<DateTime>(__builder3, 8, 9, "LastCheckDate", 10, lastCheck, 11, new RenderFragment((__builder4) => {
                         // This cascade has no name, so pages receive it by its type,
                         // AuthenticationState.
